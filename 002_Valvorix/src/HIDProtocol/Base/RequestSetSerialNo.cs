@@ -1,0 +1,24 @@
+using Valvorix.HIDProtocol.Core;
+
+namespace Valvorix.HIDProtocol.Base
+{
+    /// <summary>
+    /// Payload is 2 bytes: the serial number, little-endian.
+    /// </summary>
+    public class RequestSetSerialNo : Request
+    {
+        private ushort serialno;
+
+        public RequestSetSerialNo(ushort serialno) : base(CommandEnum.USBINMSG_SETSERIALNO)
+        {
+            this.serialno = serialno;
+        }
+
+        protected override IDataPacket BuildDataPacket()
+        {
+            DataPacketBuilder.Reset();
+            DataPacketBuilder.AddInt16((short)this.serialno);
+            return base.BuildDataPacket();
+        }
+    }
+}

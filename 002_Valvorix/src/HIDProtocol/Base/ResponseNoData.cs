@@ -1,0 +1,12 @@
+namespace Valvorix.HIDProtocol.Base
+{
+    /// <summary>
+    /// For commands whose response carries only status or error information.
+    /// </summary>
+    public class ResponseNoData : Response
+    {
+        public ResponseNoData()
+        {
+        }
+    }
+}

@@ -1,0 +1,44 @@
+using System;
+using Valvorix.HIDProtocol.Base;
+using Valvorix.HIDProtocol.Core;
+
+namespace Valvorix.HIDProtocol.HiSmart
+{
+    /// <summary>
+    /// Update battery supply infos.
+    /// Flags specify the fields to be set, all other fields will be ignored and remain unchanged.
+    /// E.g. #flags=SET_BATT_CHARGE_CYCLE_COUNTER means update only the ChargeCycleCounter field, all other fields are ignored
+    ///   #flags=SET_BATT_COMPLETE_DISCHARGE means update only the CompleteDischarge field, all other fields are ignored
+    /// </summary>
+    public class RequestSetBatterySupplyInfo : Request
+    {
+        [Flags]
+        public enum FlagsEnum : uint
+        {
+            SET_BATT_CHARGE_CYCLE_COUNTER   = (3U << 30),
+            SET_BATT_COMPLETE_DISCHARGE     = (1 << 29),
+        }
+        private FlagsEnum  flags;
+
+        /// <summary>
+        /// Charge cycles go in bytes 4-5 and the discharge flag in byte 6.
+        /// </summary>
+        public UInt16 ChargeCycles     { set { flags |= FlagsEnum.SET_BATT_CHARGE_CYCLE_COUNTER; Utility.ConvertToBytes(value, _data, 4); } } 
+        public bool   CompleteDischarge { set { flags |= FlagsEnum.SET_BATT_COMPLETE_DISCHARGE;   _data[6] = (byte)(value == true ? 1 : 0); } } 
+
+        public RequestSetBatterySupplyInfo() : base((ushort)RequestsEnum.SET_BATTERY_SUPPLY_INFO)
+        {
+            // Unset fields stay zero, and the device ignores them because their flags are clear.
+            _data = new byte[36];
+        }       
+
+
+        protected override IDataPacket BuildDataPacket()
+        {
+            // The flag word is rewritten into bytes 0-3 on every build.
+            Utility.ConvertToBytes((UInt32)flags, _data, 0);            
+
+            return base.BuildDataPacket();
+        }
+    }
+}

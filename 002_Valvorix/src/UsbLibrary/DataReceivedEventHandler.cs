@@ -1,0 +1,4 @@
+namespace Valvorix.UsbLibrary
+{
+    public delegate void DataReceivedEventHandler(object sender, DataReceivedEventArgs args);
+}

@@ -1,0 +1,10 @@
+namespace Valvorix.UsbLibrary
+{
+    /// <summary>
+    /// Return true to keep a discovered device in discovery results.
+    /// </summary>
+    public interface IBTDiscoveryFilter
+    {
+        bool Filter(BTDiscoveryInfo deviceInfo);
+    }
+}

@@ -1,0 +1,7 @@
+namespace Valvorix.UsbLibrary
+{
+    public interface IHasProductInfo
+    {
+        ProductInfo ProductInfo { get; }
+    }
+}
