@@ -1,8 +1,15 @@
 using Valvorix.UsbLibrary;
-using Valvorix.UsbLibrary.Win32ComPortUtils;
+using static Valvorix.UsbLibrary.Win32ComPortUtils;
 
 namespace HIUpdater.Devices
 {
+    /// <summary>
+    /// Common base of the device factories, kept together in MainForm's priority list.
+    /// </summary>
+    public interface IDeviceFactory
+    {
+    }
+
     /// <summary>
     /// A factory returns null for a port it does not recognize instead of throwing.
     /// </summary>

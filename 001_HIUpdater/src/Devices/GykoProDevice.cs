@@ -17,7 +17,7 @@ namespace HIUpdater.Devices
     /// One unit, reached either over HID (application or HID bootloader) or over a serial port. The
     /// constructor used decides which of HidDevInfo and SerialDevInfo is set.
     /// </summary>
-    public class GykoProDevice : IUsbHidDevice, ISerialDevice
+    public class GykoProDevice : IDevice, IUsbHidDevice, ISerialDevice
     {
 
         private readonly HIDDeviceInfo _hidDeviceInfo;
@@ -80,7 +80,7 @@ namespace HIUpdater.Devices
                 {
                     using (var comm = new CommHandler(new HIDTransport(this._hidDeviceInfo), true))
                     {
-                        Request req = new Request(CommandEnum.GET_HW_SW_INFORMATION);
+                        Request req = new Request(Valvorix.HIDProtocol.Base.CommandEnum.GET_HWSW_INFORMATION);
                         ResponseHwSwInformation res = new ResponseHwSwInformation();
 
                         if (!comm.SendAndWait(req, res) || res.IsValid == false)

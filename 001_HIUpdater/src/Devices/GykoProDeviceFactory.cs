@@ -1,6 +1,6 @@
 using Valvorix.HIDProtocol.GykoPro;
 using Valvorix.UsbLibrary;
-using Valvorix.UsbLibrary.Win32ComPortUtils;
+using static Valvorix.UsbLibrary.Win32ComPortUtils;
 
 namespace HIUpdater.Devices
 {

@@ -168,11 +168,11 @@ namespace HIUpdater.Devices
                         DoProgressChanged((int)((float)fileStream.Position / (float)fileStream.Length * 100f));
                         // The device may report COMPLETED before the file is exhausted, and the
                         // remaining bytes are then not sent.
-                        if (dsRes.Status == FwUpdateSendDataStatusEnum.COMPLETED)
+                        if (dsRes.Status == FwUpdateSendDataStatusEnum.FWUPDATE_DATA_SUCCESS)
                         {
                             break;
                         }
-                        else if (dsRes.Status == FwUpdateSendDataStatusEnum.FAILED)
+                        else if (dsRes.Status == FwUpdateSendDataStatusEnum.FWUPDATE_DATA_FAILED)
                         {
                             throw new Exception("Failed sending firmware data");
                         }

@@ -1,6 +1,7 @@
 using Valvorix.HIDProtocol.Base;
 using Valvorix.HIDProtocol.Core;
 using Valvorix.HIDProtocol.Transport;
+using Valvorix.UsbLibrary;
 using System;
 using System.Threading.Tasks;
 using System.Diagnostics;
@@ -127,7 +128,7 @@ namespace HIUpdater.Devices
             {
                 using (var rrhandler = new RequestResponseHandler(new HIDTransport(_hidDeviceInfo), true))
                 {
-                    var request = new Request(CommandEnum.SYS_JUMP_TO_BOOT_CODE);
+                    var request = new Request(Valvorix.HIDProtocol.Base.CommandEnum.RESET_AND_ACTIVE_BOOTLOADER);
                     var response = new Valvorix.HIDProtocol.Base.ResponseNoData();
                     // The reply is not checked and exceptions are only traced. DeviceState is left
                     // unchanged.

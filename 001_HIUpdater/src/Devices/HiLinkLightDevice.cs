@@ -3,7 +3,7 @@ using Valvorix.HIDProtocol.Core;
 using Valvorix.HIDProtocol.HiLinkLight;
 using Valvorix.HIDProtocol.HiSensLight;
 using Valvorix.HIDProtocol.Transport;
-using Valvorix.HIDProtocol.Utils;
+using Valvorix.UsbLibrary;
 using HIUpdater.Utils;
 using Valvorix.UsbLibrary.MicrochipHarmony;
 using System;
@@ -129,7 +129,7 @@ namespace HIUpdater.Devices
             {
                 using (var rrhandler = new RequestResponseHandler(new HIDTransport(_hidDeviceInfo), true))
                 {
-                    var request = new Request(CommandEnum.SYS_JUMP_TO_BOOT_CODE);
+                    var request = new Request(CommandEnum.RESET_AND_ACTIVE_BOOTLOADER);
                     var response = new Valvorix.HIDProtocol.Base.ResponseNoData();
                     // The reply is not checked and failures are only traced. DeviceState stays
                     // APPLICATION, so IsReady remains false until a new instance is built.

@@ -1,7 +1,5 @@
-using Valvorix.UsbLibrary.HiLinkLight;
 using Valvorix.HIDProtocol.Core;
 using Valvorix.HIDProtocol.Transport;
-using Valvorix.HIDProtocol.Utils;
 using Valvorix.UsbLibrary;
 using System;
 using System.Threading.Tasks;

@@ -6,7 +6,6 @@ using System;
 using System.IO;
 using System.Threading.Tasks;
 using System.Threading;
-using Valvorix.HIDProtocol.HiSens;
 using System.Diagnostics;
 using HIUpdater.Utils;
 using System.Runtime;

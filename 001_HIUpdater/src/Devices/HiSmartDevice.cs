@@ -2,7 +2,7 @@ using Valvorix.HIDProtocol.Base;
 using Valvorix.HIDProtocol.Core;
 using Valvorix.HIDProtocol.Transport;
 using Valvorix.UsbLibrary;
-using Valvorix.UsbLibrary.Win32ComPortUtils;
+using static Valvorix.UsbLibrary.Win32ComPortUtils;
 using System;
 using System.Threading.Tasks;
 
@@ -77,7 +77,7 @@ namespace HIUpdater.Devices
                     ResponseHwSwInformation response = new ResponseHwSwInformation();
                     // A send failure and an invalid reply are both treated as fatal, so no partial
                     // version data is stored.
-                    if (!reqresp.SendAndWait(new Request(CommandEnum.GET_HW_SW_INFO), response) || !response.IsValid)
+                    if (!reqresp.SendAndWait(new Request(CommandEnum.GET_HWSW_INFORMATION), response) || !response.IsValid)
                     {
                         throw new Exception("Unable to query hismart hw/sw info");
                     }

@@ -91,7 +91,7 @@ namespace HIUpdater.Devices
             {
                 using (var handler = new RequestResponseHandler(new HIDTransport(((IUsbHidDevice)_device).HidDevInfo), true))
                 {
-                    var request = new Request(CommandEnum.DFU_RESET);
+                    var request = new Request(CommandEnum.RESET_AND_ACTIVE_BOOTLOADER);
                     var response = new ResponseNoData();
                     handler.SendAndWait(request, response);
                 }

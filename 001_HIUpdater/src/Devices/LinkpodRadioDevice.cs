@@ -124,8 +124,8 @@ namespace HIUpdater.Devices
             {
                 using (var handler = new RequestResponseHandler(new HIDTransport(_hidDeviceInfo), true))
                 {
-                    var request = new Request(CommandEnum.DFU_RESET);
-                    var response = new ResponseNoData();
+                    var request = new Request(Valvorix.HIDProtocol.Base.CommandEnum.RESET_AND_ACTIVE_BOOTLOADER);
+                    var response = new Valvorix.HIDProtocol.Base.ResponseNoData();
                     handler.SendAndWait(request, response);
                 }
             }

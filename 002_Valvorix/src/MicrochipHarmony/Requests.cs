@@ -7,7 +7,7 @@ namespace Valvorix.MicrochipHarmony
     {
         //  No data needed
         public RequestBootVersionInfo()
-            : base((byte)CommandEnum.MCBL_CMD_READ_VERSION)
+            : base((byte)CommandEnum.GET_BOOT_VERSION_INFO)
         {
         }
     }
@@ -16,7 +16,7 @@ namespace Valvorix.MicrochipHarmony
     {
         //  No data needed
         public RequestAppVersionInfo()
-            : base((byte)CommandEnum.MCBL_CMD_READ_APP_VERSION)
+            : base((byte)CommandEnum.GET_APP_VERSION_INFO)
         {
         }
     }
@@ -24,7 +24,7 @@ namespace Valvorix.MicrochipHarmony
     public class RequestEraseFlash : MCBLRequest
     {
         public RequestEraseFlash()
-            : base((byte)CommandEnum.MCBL_CMD_ERASE_FLASH)
+            : base((byte)CommandEnum.ERASE_FLASH)
         {
         }
     }
@@ -35,7 +35,7 @@ namespace Valvorix.MicrochipHarmony
     public class RequestProgramFlash : MCBLRequest
     {
         public RequestProgramFlash(byte[] data)
-            : base((byte)CommandEnum.MCBL_CMD_PROGRAM_FLASH)
+            : base((byte)CommandEnum.PROGRAM_FLASH)
         {
             _data = data;
         }
@@ -71,7 +71,7 @@ namespace Valvorix.MicrochipHarmony
     public class RequestCRC : MCBLRequest
     {
         public RequestCRC(UInt32 flashAddress, UInt32 length)
-            : base((byte)CommandEnum.MCBL_CMD_CALC_FLASH_CRC)
+            : base((byte)CommandEnum.READ_CRC)
         {
             _data = new byte[8];
             // For example, address 0x9D000000 becomes bytes 00 00 00 9D.
@@ -89,7 +89,7 @@ namespace Valvorix.MicrochipHarmony
     public class RequestJumpToApplication : MCBLRequest
     {
         public RequestJumpToApplication()
-            : base((byte)CommandEnum.MCBL_CMD_JUMP_TO_APPLICATION)
+            : base((byte)CommandEnum.JUMP_TO_APPLICATION)
         {
         }
     }

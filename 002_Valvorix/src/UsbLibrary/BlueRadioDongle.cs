@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.Threading.Tasks;
 using Valvorix.HIDProtocol.Core;
-using Valvorix.Comms;
 
 
 namespace Valvorix.UsbLibrary

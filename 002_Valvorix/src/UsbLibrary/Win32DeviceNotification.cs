@@ -112,7 +112,7 @@ namespace Valvorix.UsbLibrary
         public Win32DeviceNotification(Guid deviceInterfaceClass)
         {
             //http://msdn.microsoft.com/en-us/library/system.windows.forms.createparams.aspx
-            CreateParams cps = new CreateParams();
+            CreateParams cps = new CreateParams() { Caption = string.Empty };
 
             //Set the handle on the windows level window
             CreateHandle(cps);

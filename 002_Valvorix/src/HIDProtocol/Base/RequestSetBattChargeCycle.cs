@@ -9,7 +9,7 @@ namespace Valvorix.HIDProtocol.Base
     {
         private ushort chargeCycles;
 
-        public RequestSetBattChargeCycle(ushort count) : base(CommandEnum.USBINMSG_BATT_SET_CHARGECYCLE)
+        public RequestSetBattChargeCycle(ushort count) : base(CommandEnum.SET_BATTERY_CHARGECYCLE)
         {
             chargeCycles = count;
         }

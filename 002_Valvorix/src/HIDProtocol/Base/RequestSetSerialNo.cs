@@ -9,7 +9,7 @@ namespace Valvorix.HIDProtocol.Base
     {
         private ushort serialno;
 
-        public RequestSetSerialNo(ushort serialno) : base(CommandEnum.USBINMSG_SETSERIALNO)
+        public RequestSetSerialNo(ushort serialno) : base(CommandEnum.SET_SERIALNO)
         {
             this.serialno = serialno;
         }

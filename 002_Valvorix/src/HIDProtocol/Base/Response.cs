@@ -83,7 +83,7 @@ namespace Valvorix.HIDProtocol.Base
             if (!p.IsResponse) FlagInvalid("Not a response type");
 
             // Check if the response is an error response
-            if (p.Command == (ushort)CommandEnum.ERR_COMMAND)
+            if (p.Command == (ushort)CommandEnum.ERROR)
             {
                 _isResponseError = true;
                 _responseError = CreateResponseError(p);

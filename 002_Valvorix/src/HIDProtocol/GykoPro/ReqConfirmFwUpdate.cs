@@ -8,7 +8,7 @@ namespace Valvorix.HIDProtocol.GykoPro
     /// </summary>
     public class ReqConfirmFwUpdate : Request
     {
-        public ReqConfirmFwUpdate() : base((ushort)RequestsEnum.CONFIRM_FW_UPDATE)
+        public ReqConfirmFwUpdate() : base((ushort)CommandEnum.CONFIRM_FIRMWARE_UPDATE)
         {
         }
 

@@ -11,7 +11,7 @@ namespace Valvorix.HIDProtocol.GykoPro
     {
         public byte [] Data { get; set; }
 
-        public ReqSendFwData(Byte[] data) : base((ushort)RequestsEnum.SEND_FW_DATA)
+        public ReqSendFwData(Byte[] data) : base((ushort)CommandEnum.SEND_FIRMWARE_DATA)
         {
             this.Data = data;
         }

@@ -12,7 +12,7 @@ namespace Valvorix.HIDProtocol.GykoPro
         public OutputModeFlagsEnum Mode { get; private set; }
         public OutputDestinationFlagsEnum Destination { get; private set; }
 
-        public ReqSetOutputMode(OutputModeFlagsEnum mode, OutputDestinationFlagsEnum dest) : base((ushort)RequestsEnum.OUTPUT_MODE)
+        public ReqSetOutputMode(OutputModeFlagsEnum mode, OutputDestinationFlagsEnum dest) : base((ushort)CommandEnum.SET_OUTPUT_MODE)
         {
             this.Mode = mode;
             this.Destination = dest;

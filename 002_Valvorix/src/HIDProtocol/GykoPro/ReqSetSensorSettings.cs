@@ -22,7 +22,7 @@ namespace Valvorix.HIDProtocol.GykoPro
         /// <summary>
         /// Request the set of configuration settings for a GykoPro device
         /// </summary>
-        public ReqSetSensorSettings() : base((ushort)RequestsEnum.SET_SENSOR_SETTINGS)
+        public ReqSetSensorSettings() : base((ushort)CommandEnum.SET_SENSOR_SETTINGS)
         {
         }
 

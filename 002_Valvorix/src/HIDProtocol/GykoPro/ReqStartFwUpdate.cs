@@ -12,7 +12,7 @@ namespace Valvorix.HIDProtocol.GykoPro
         public UInt32 Length { get; set; }
         public byte [] MD5 { get; set; }
         
-        public ReqStartFwUpdate(UInt32 len, Byte[] md5hash) : base((ushort)RequestsEnum.START_FW_UPDATE)
+        public ReqStartFwUpdate(UInt32 len, Byte[] md5hash) : base((ushort)CommandEnum.START_FIRMWARE_UPDATE)
         {
             this.Length = len;
             this.MD5 = md5hash;

@@ -13,7 +13,7 @@ namespace Valvorix.HIDProtocol.GykoPro
         public StartSensorOutputModeEnum StartSensorOutputMode { get; set; }
         public Byte SyncCounter { get; set; }
 
-        public ReqStartSensorOutput(StartSensorOutputModeEnum mode, Byte counter) : base((ushort)RequestsEnum.START_SENSOR_OUTPUT)
+        public ReqStartSensorOutput(StartSensorOutputModeEnum mode, Byte counter) : base((ushort)CommandEnum.START_SENSOR_OUTPUT)
         {
             StartSensorOutputMode = mode;
             SyncCounter = counter;

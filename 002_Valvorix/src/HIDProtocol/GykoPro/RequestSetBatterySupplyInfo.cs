@@ -23,7 +23,7 @@ namespace Valvorix.HIDProtocol.GykoPro
         public ushort? ChargeCycles { get; set; }
         public bool?   CompleteDischarge { get; set; }
 
-        public RequestSetBatterySupplyInfo() : base((ushort)RequestsEnum.SET_BATTERY_SUPPLY_INFO)
+        public RequestSetBatterySupplyInfo() : base((ushort)CommandEnum.SET_BATT_SUPPLY_INFO)
         {
         }
 

@@ -6,7 +6,7 @@ namespace Valvorix.HIDProtocol.HiLink
 {
 	public class RequestSetBTMHIDUartBridgeTxBuffer : Request
 	{
-		public RequestSetBTMHIDUartBridgeTxBuffer() : base((ushort)CommandsEnum.TLINK_TYPE_CMD_BTM_HID_UART_BRIDGE_TX_BUFF_SET)
+		public RequestSetBTMHIDUartBridgeTxBuffer() : base((ushort)CommandEnum.SET_BTM_HID_UART_BRIDGE_TX)
 		{
 			// One length byte plus up to 56 data bytes; the remaining bytes stay zero.
 			_data = new byte[59];

@@ -36,7 +36,7 @@ namespace Valvorix.HIDProtocol.HiLink
 				_data[6] = (byte)(value ? 1 : 0);
 			}
 		}
-		public RequestSetBatterySupplyInfo() : base((ushort)CommandsEnum.TLINK_TYPE_CMD_SETTING_BATT_SUPPLY_INFO)
+		public RequestSetBatterySupplyInfo() : base((ushort)CommandEnum.SET_BATT_SUPPLY_INFO)
 		{
 			_data = new byte[36];
 		}

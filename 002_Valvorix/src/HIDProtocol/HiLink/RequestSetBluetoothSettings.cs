@@ -23,7 +23,7 @@ namespace Valvorix.HIDProtocol.HiLink
 			SET_BTM_MODE = 0x80000000
 		}
 
-		public RequestSetBluetoothSettings() : base((ushort)CommandsEnum.TLINK_TYPE_CMD_SETTING_BT_MODE)
+		public RequestSetBluetoothSettings() : base((ushort)CommandEnum.SET_BLUETOOTH_SETTINGS)
 		{
 			_data = new byte[36];
 		}

@@ -36,7 +36,7 @@ namespace Valvorix.HIDProtocol.HiSens
         } 
         public bool   CompleteDischarge     { set { flags |= FlagsEnum.SET_BATT_COMPLETE_DISCHARGE;   _data[6] = (byte)(value == true ? 1 : 0); } }
 
-        public RequestSetBatterySupplyInfo() : base((ushort)RequestsEnum.SET_BATTERY_SUPPLY_INFO)
+        public RequestSetBatterySupplyInfo() : base((ushort)CommandEnum.SET_BATT_SUPPLY_INFO)
         {
             // 36-byte payload: charge cycles in bytes 4-5, discharge flag in byte 6, other bytes
             // zero.

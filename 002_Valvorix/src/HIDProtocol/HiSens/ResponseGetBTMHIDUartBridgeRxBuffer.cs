@@ -16,7 +16,7 @@ namespace Valvorix.HIDProtocol.HiSens
 			base.SetDataPacket(packet);
 			DataPacket dp = packet as DataPacket;
 
-			if ((CommandsEnum)dp.Command != CommandsEnum.TLINK_TYPE_CMD_BTM_HID_UART_BRIDGE_RX_BUFF_GET)
+			if ((CommandEnum)dp.Command != CommandEnum.GET_BTM_HID_UART_BRIDGE_RX)
 			{
 				FlagInvalid("Command code does not match response type");
 				return;

@@ -50,7 +50,7 @@ namespace Valvorix.HIDProtocol.HiSens
 			// Error responses carry no battery payload, so field parsing is skipped.
 			if (IsErrorResponse) return;
 
-			if ((CommandsEnum)dp.Command != CommandsEnum.TLINK_TYPE_CMD_GETTING_BATT_SUPPLY_INFO)
+			if ((CommandEnum)dp.Command != CommandEnum.GET_BATT_SUPPLY_INFO)
 			{
 				FlagInvalid("Command code does not match response type");
 				return;

@@ -67,7 +67,7 @@ namespace Valvorix.HIDProtocol.HiSens
 
             if (IsErrorResponse) return;
 
-			if ((CommandsEnum)dp.Command != CommandsEnum.TLINK_TYPE_CMD_GETTING_BT_MODE)
+			if ((CommandEnum)dp.Command != CommandEnum.GET_BLUETOOTH_SETTINGS)
 			{
 				FlagInvalid("Command code does not match response type");
 				return;

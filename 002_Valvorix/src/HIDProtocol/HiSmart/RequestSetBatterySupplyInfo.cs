@@ -26,7 +26,7 @@ namespace Valvorix.HIDProtocol.HiSmart
         public UInt16 ChargeCycles     { set { flags |= FlagsEnum.SET_BATT_CHARGE_CYCLE_COUNTER; Utility.ConvertToBytes(value, _data, 4); } } 
         public bool   CompleteDischarge { set { flags |= FlagsEnum.SET_BATT_COMPLETE_DISCHARGE;   _data[6] = (byte)(value == true ? 1 : 0); } } 
 
-        public RequestSetBatterySupplyInfo() : base((ushort)RequestsEnum.SET_BATTERY_SUPPLY_INFO)
+        public RequestSetBatterySupplyInfo() : base((ushort)CommandEnum.SET_BATT_SUPPLY_INFO)
         {
             // Unset fields stay zero, and the device ignores them because their flags are clear.
             _data = new byte[36];

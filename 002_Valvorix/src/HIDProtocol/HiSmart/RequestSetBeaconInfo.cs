@@ -21,7 +21,7 @@ namespace Valvorix.HIDProtocol.HiSmart
         }
         private FlagsEnum  flags;
 
-        public RequestSetBeaconInfo() : base((ushort)RequestsEnum.SET_BEACON_INFO)
+        public RequestSetBeaconInfo() : base((ushort)CommandEnum.SET_BEACON_INFO)
         {
             _data = new byte[24];
         }

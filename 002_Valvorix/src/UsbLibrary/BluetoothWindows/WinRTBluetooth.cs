@@ -175,6 +175,60 @@ namespace Valvorix.UsbLibrary.BluetoothWindows
             _ => BTAddress.BTAddressType.UNSPECIFIED,
         };
 
+        /// <summary>
+        /// Reports each advertisement that passes the filter until the timeout ends or
+        /// StopDiscovery cancels it.
+        /// </summary>
+        public async Task Discovery(TimeSpan timeout, IBTDiscoveryFilter? filter = null)
+        {
+            if (IsDiscoveryRunning)
+            {
+                throw new InvalidOperationException("Discovery already running");
+            }
+
+            discoveryCts = new CancellationTokenSource();
+            TypedEventHandler<BluetoothLEAdvertisementWatcher, BluetoothLEAdvertisementReceivedEventArgs> received = (sender, args) =>
+            {
+                var address = new BTAddress
+                {
+                    AddressType = ConvertBtAddressType(args.BluetoothAddressType),
+                    DeviceAddress = $"{args.BluetoothAddress:X12}"
+                };
+                address.RawAddress = address.Address;
+                var info = new BTDiscoveryInfo
+                {
+                    BTAddress = address,
+                    RSSI = args.RawSignalStrengthInDBm,
+                    DeviceIdent = args.Advertisement.LocalName
+                };
+                if (filter == null || filter.Filter(info))
+                {
+                    var discoveryArgs = new BTDiscoveryEventArgs { DeviceInfo = info, Filter = filter };
+                    DeviceDiscovered?.Invoke(this, discoveryArgs);
+                    if (discoveryArgs.StopDiscovery)
+                    {
+                        discoveryCts.Cancel();
+                    }
+                }
+            };
+
+            watcher.Received += received;
+            watcher.Start();
+            try
+            {
+                await Task.Delay(timeout, discoveryCts.Token);
+            }
+            catch (TaskCanceledException)
+            {
+            }
+            finally
+            {
+                watcher.Received -= received;
+                watcher.Stop();
+            }
+            DiscoveryFinished?.Invoke(this, EventArgs.Empty);
+        }
+
         public void StopDiscovery()
         {
             if (watcher.Status == BluetoothLEAdvertisementWatcherStatus.Started)
