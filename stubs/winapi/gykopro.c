@@ -1,0 +1,16 @@
+/*
+ * Stand-in for the GykoPro application's sensor commands. Commands it does not know are
+ * answered with the command error.
+ */
+#include "standin.h"
+
+void gykopro_error(devfile_t *d, const identity_t *id, uint16_t cmd, uint8_t code);
+
+void gykopro_request(devfile_t *d, const identity_t *id, uint16_t cmd, const uint8_t *p, int len)
+{
+    gykopro_error(d, id, cmd, 1);
+}
+
+void device_tick(devfile_t *d, const identity_t *id)
+{
+}

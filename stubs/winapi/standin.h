@@ -1,0 +1,77 @@
+/*
+ * Stand-in for the Windows device API (setupapi, hid, kernel32, advapi32, user32) that the
+ * project's P/Invokes call. Attached devices are text files in the folder named by
+ * STANDIN_DEVICES, one file a device, "key=value" lines (kind, mode, app, boot, serial, ...).
+ */
+#ifndef STANDIN_H
+#define STANDIN_H
+
+#include <stdint.h>
+#include <stddef.h>
+#include <limits.h>
+#include <pthread.h>
+
+/* Win32 error codes handed back through errno (Marshal.GetLastWin32Error). */
+#define ERROR_FILE_NOT_FOUND 2
+#define ERROR_INVALID_HANDLE 6
+#define ERROR_INVALID_PARAMETER 87
+#define ERROR_INSUFFICIENT_BUFFER 122
+#define ERROR_NO_MORE_ITEMS 259
+#define ERROR_OPERATION_ABORTED 995
+#define ERROR_DEVICE_NOT_CONNECTED 1167
+#define ERROR_NOT_FOUND 1168
+
+typedef struct {
+    uint32_t d1;
+    uint16_t d2, d3;
+    uint8_t d4[8];
+} guid_t;
+
+#define MAX_KV 96
+typedef struct {
+    char path[PATH_MAX];
+    int n;
+    char key[MAX_KV][48];
+    char value[MAX_KV][512];
+} devfile_t;
+
+int dev_load(const char *path, devfile_t *d);
+const char *dev_get(const devfile_t *d, const char *key, const char *def);
+long dev_get_int(const devfile_t *d, const char *key, long def);
+void dev_set(devfile_t *d, const char *key, const char *value);
+void dev_set_int(devfile_t *d, const char *key, long value);
+int dev_save(const devfile_t *d);
+
+/* Identity that a device file has in its current mode. */
+typedef struct {
+    const char *kind;
+    char product[64];
+    int is_hid;
+    uint16_t vid, pid;
+    int report_len;
+    char devpath[512];
+    /* serial port */
+    char port[32];
+    const char *bus_description;
+    char parent[128];
+} identity_t;
+
+int dev_identity(const devfile_t *d, identity_t *id);
+
+/* Device files in the folder, sorted by name; returns the count. */
+int dev_list(char paths[][PATH_MAX], int max);
+
+/* Device behaviour: one output report written by the host. Input reports to send back are
+ * queued through queue_input(). Called with the global lock held. */
+void device_output(devfile_t *d, const identity_t *id, const uint8_t *data, int len);
+/* Called about every 20 ms while a host waits for input; lets a device send on its own. */
+void device_tick(devfile_t *d, const identity_t *id);
+void queue_input(const char *devpath, const uint8_t *data, int len, int report_len);
+
+extern pthread_mutex_t g_lock;
+
+int utf16_to_utf8(const uint16_t *src, char *dst, int max);
+int utf8_to_utf16(const char *src, uint16_t *dst, int max_units);
+long now_ms(void);
+
+#endif
