@@ -14,9 +14,6 @@
 #define FLASH_SIZE 0x1FC000u
 #define MAX_FRAME 600
 
-/* Error codes of the binary protocol. */
-#define ERR_CMD_INVALID 0x01
-#define ERR_PARAMETER 0x04
 
 typedef struct devstate {
     char file[PATH_MAX];
@@ -84,7 +81,7 @@ static void parse_version(const char *v, int out[3])
 
 /* ================================================================ binary frames */
 
-static void send_binary(const identity_t *id, uint16_t cmd, const uint8_t *payload, int len)
+void send_binary(const identity_t *id, uint16_t cmd, const uint8_t *payload, int len)
 {
     uint8_t f[64];
     if (len > 59)
@@ -101,7 +98,7 @@ static void send_binary(const identity_t *id, uint16_t cmd, const uint8_t *paylo
     queue_input(id->devpath, f, len + 5, id->report_len);
 }
 
-static void send_binary_error(const identity_t *id, uint16_t cmd, uint8_t code)
+void send_binary_error(const identity_t *id, uint16_t cmd, uint8_t code)
 {
     uint8_t p[3] = { cmd & 0xFF, cmd >> 8, code };
     send_binary(id, 0x0001, p, 3);
@@ -222,7 +219,7 @@ static void binary_request(devstate_t *s, devfile_t *d, const identity_t *id, ui
             return;
         }
     }
-    send_binary_error(id, cmd, ERR_CMD_INVALID);
+    settings_request(d, id, cmd, p, len);
 }
 
 /* ================================================================ Bluetooth module (smartBASIC) */
@@ -450,7 +447,7 @@ static int hexval(char c)
 }
 
 /* A reply frame "!LLLLCCCC<payload>SS\r"; while streaming it is preceded by a 0x00 byte. */
-static void send_hex(devfile_t *d, const identity_t *id, uint16_t cmd, const uint8_t *payload, int len)
+void send_hex(devfile_t *d, const identity_t *id, uint16_t cmd, const uint8_t *payload, int len)
 {
     char f[MAX_FRAME];
     int n = 0;
@@ -468,19 +465,13 @@ static void send_hex(devfile_t *d, const identity_t *id, uint16_t cmd, const uin
     queue_input(id->devpath, (uint8_t *)f, n, id->report_len);
 }
 
-static void send_hex_error(devfile_t *d, const identity_t *id, uint16_t cmd, uint8_t code)
+void send_hex_error(devfile_t *d, const identity_t *id, uint16_t cmd, uint8_t code)
 {
     uint8_t p[3] = { cmd >> 8, cmd & 0xFF, code };
     send_hex(d, id, 0x0001, p, 3);
 }
 
-void gykopro_error(devfile_t *d, const identity_t *id, uint16_t cmd, uint8_t code)
-{
-    send_hex_error(d, id, cmd, code);
-}
-
 void md5(const uint8_t *data, size_t len, uint8_t out[16]);
-void gykopro_request(devfile_t *d, const identity_t *id, uint16_t cmd, const uint8_t *p, int len);
 
 static void gykopro_fw_request(devstate_t *s, devfile_t *d, const identity_t *id, uint16_t cmd, const uint8_t *p, int len)
 {

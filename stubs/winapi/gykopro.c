@@ -4,11 +4,9 @@
  */
 #include "standin.h"
 
-void gykopro_error(devfile_t *d, const identity_t *id, uint16_t cmd, uint8_t code);
-
 void gykopro_request(devfile_t *d, const identity_t *id, uint16_t cmd, const uint8_t *p, int len)
 {
-    gykopro_error(d, id, cmd, 1);
+    send_hex_error(d, id, cmd, 1);
 }
 
 void device_tick(devfile_t *d, const identity_t *id)

@@ -68,6 +68,20 @@ void device_output(devfile_t *d, const identity_t *id, const uint8_t *data, int 
 void device_tick(devfile_t *d, const identity_t *id);
 void queue_input(const char *devpath, const uint8_t *data, int len, int report_len);
 
+/* Replies: a binary "!" frame, or an ASCII-hex "!" frame (GykoPro; behind a 0x00 byte while the
+ * device file says streaming=1). Error replies carry the failed command and an error code. */
+#define ERR_CMD_INVALID 0x01
+#define ERR_PARAMETER 0x04
+void send_binary(const identity_t *id, uint16_t cmd, const uint8_t *payload, int len);
+void send_binary_error(const identity_t *id, uint16_t cmd, uint8_t code);
+void send_hex(devfile_t *d, const identity_t *id, uint16_t cmd, const uint8_t *payload, int len);
+void send_hex_error(devfile_t *d, const identity_t *id, uint16_t cmd, uint8_t code);
+
+/* Application commands that devices.c does not answer itself: settings messages of the binary
+ * protocol (settings.c) and the GykoPro sensor commands (gykopro.c). */
+void settings_request(devfile_t *d, const identity_t *id, uint16_t cmd, const uint8_t *p, int len);
+void gykopro_request(devfile_t *d, const identity_t *id, uint16_t cmd, const uint8_t *p, int len);
+
 extern pthread_mutex_t g_lock;
 
 int utf16_to_utf8(const uint16_t *src, char *dst, int max);
