@@ -12,6 +12,7 @@
 #define FLASH_PHY_BASE 0x1D000000u
 #define FLASH_VIRT_BASE 0x9D000000u
 #define FLASH_SIZE 0x1FC000u
+#define FLASH_PAGE 0x800u
 #define MAX_FRAME 600
 
 
@@ -167,8 +168,12 @@ static void binary_request(devstate_t *s, devfile_t *d, const identity_t *id, ui
     if (family_hi) {
         int bridge = dev_get_int(d, "btmode", 1) == 2;
         switch (cmd) {
-        case 0x200A: { /* bluetooth settings */
+        case 0x200A: { /* bluetooth settings; fault=btsettings answers with an error */
             int script[3];
+            if (strcmp(dev_get(d, "fault", ""), "btsettings") == 0) {
+                send_binary_error(id, cmd, ERR_PARAMETER);
+                return;
+            }
             parse_version(dev_get(d, "script", "0.0.0"), script);
             put32(r, 0xFFF00000u);
             r[4] = (uint8_t)dev_get_int(d, "btmode", 1);
@@ -276,6 +281,7 @@ static void module_command(devstate_t *s, devfile_t *d, const char *line)
         s->file_open = 0;
         if (strcmp(s->file_name, "$autorun$") == 0 && find_version(s->file_data, s->file_len, version, sizeof(version))) {
             dev_set(d, "script", version);
+            dev_set_int(d, "script_downloads", dev_get_int(d, "script_downloads", 0) + 1);
             dev_save(d);
         }
         module_reply(s, "\n00\r");
@@ -340,10 +346,10 @@ static void program_record(devstate_t *s, devfile_t *d, const uint8_t *rec, int 
         return;
     uint32_t address = (rec[1] << 8) | rec[2];
     switch (rec[3]) {
-    case 0: /* data */
+    case 0: /* data; fault=page0: the first flash page is left as it is */
         for (int i = 0; i < rec[0]; i++) {
             uint32_t offset = s->upper + address + i - FLASH_PHY_BASE;
-            if (offset < FLASH_SIZE)
+            if (offset < FLASH_SIZE && !(offset < FLASH_PAGE && strcmp(dev_get(d, "fault", ""), "page0") == 0))
                 s->flash[offset] = rec[4 + i];
         }
         /* fault=crc: the device stores one byte wrong */

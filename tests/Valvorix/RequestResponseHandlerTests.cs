@@ -71,7 +71,7 @@ namespace Tests.Valvorix
                 Assert.False(handler.SendAndWait(new Request(CommandEnum.GET_HWSW_INFORMATION), response, 1000, 3));
                 Assert.True(response.IsErrorResponse);
                 Assert.Equal(9, response.Error.FailedCommand);
-                Assert.Equal(1, transport.Written.Count);
+                Assert.Single(transport.Written);
             }
         }
 

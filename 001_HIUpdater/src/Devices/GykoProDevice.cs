@@ -124,7 +124,7 @@ namespace HIUpdater.Devices
         {
             if(other is IUsbHidDevice otherUsb)
             {
-                return this.HidDevInfo.DevicePath == otherUsb.HidDevInfo.DevicePath;
+                return this.HidDevInfo != null && this.HidDevInfo.DevicePath == otherUsb.HidDevInfo?.DevicePath;
             }
             return false;
         }

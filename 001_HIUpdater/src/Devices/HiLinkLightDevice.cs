@@ -151,7 +151,7 @@ namespace HIUpdater.Devices
             var devHidDeviceType = other as IUsbHidDevice;
             // Identity is the HID device path, so any IUsbHidDevice on the same path is equal,
             // whatever its class. A null or non-HID device gives false.
-            return devHidDeviceType != null && this.HidDevInfo.DevicePath == devHidDeviceType.HidDevInfo.DevicePath;
+            return devHidDeviceType != null && this.HidDevInfo.DevicePath == devHidDeviceType.HidDevInfo?.DevicePath;
         }
 
         public override bool Equals(object obj)

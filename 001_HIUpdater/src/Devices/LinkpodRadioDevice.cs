@@ -141,7 +141,7 @@ namespace HIUpdater.Devices
         {
             // Equality depends only on the HID device path. Any IUsbHidDevice with the same path
             // is equal, whatever its class.
-            return other is IUsbHidDevice hidDevice && HidDevInfo.DevicePath == hidDevice.HidDevInfo.DevicePath;
+            return other is IUsbHidDevice hidDevice && HidDevInfo.DevicePath == hidDevice.HidDevInfo?.DevicePath;
         }
 
         public override bool Equals(object obj)
