@@ -144,5 +144,50 @@ namespace Tests.HIUpdater
                 Close(form);
             }
         }
+
+        private static void Click(MainForm form, string button)
+        {
+            Ui.Invoke(() => ((Button)form.Controls.Find(button, true)[0]).PerformClick());
+        }
+
+        [Fact]
+        public void UpdateViewRunsToSuccessAndSkipsTheUpdatedDevice()
+        {
+            using (var standIn = new StandIn())
+            {
+                standIn.Attach("lpr", "kind=linkpodradio", "mode=boot", "app=2.0.0", "boot=1.0.0");
+                MainForm form = Open();
+                WaitForDevice(form, "LINKPOD_RADIO");
+                Click(form, "btnUpdate");
+                Ui.WaitFor(() => form.Controls.Find("lbUpdateStatus", true)[0].Text.EndsWith("Do not disconnect the device!"), 5000, "running view");
+                Ui.WaitFor(() => form.Controls.Find("lbUpdateStatus", true)[0].Text == "The device has been updated successfully!", 60000, "success");
+                Assert.Equal("OK", Ui.Text(form, "btnUpdate"));
+                Click(form, "btnUpdate");
+                Ui.WaitFor(() => form.Controls.Find("lbSupportedDevs", true)[0].Visible, 5000, "connect view");
+
+                // A rescan while the updated device stays connected leaves it alone: it is not
+                // switched to its bootloader again, and the other device is shown.
+                standIn.Attach("other", "kind=hismart", "mode=app", "app=3.0.0");
+                WaitForDevice(form, "HISMART");
+                var file = standIn.Read("lpr");
+                Assert.Equal(new[] { "app", "2.1.0" }, new[] { file["mode"], file["app"] });
+                Close(form);
+            }
+        }
+
+        [Fact]
+        public void DeviceThatDoesNotComeBackEndsInTheErrorMessage()
+        {
+            using (var standIn = new StandIn())
+            {
+                standIn.Attach("lpr", "kind=linkpodradio", "mode=boot", "app=2.0.0", "fault=noreturn");
+                MainForm form = Open();
+                WaitForDevice(form, "LINKPOD_RADIO");
+                Click(form, "btnUpdate");
+                Ui.WaitFor(() => form.Controls.Find("lbUpdateStatus", true)[0].Text.StartsWith("An error occurred while updating the device."), 60000, "failure");
+                Assert.Equal("off", standIn.Read("lpr")["mode"]);
+                Close(form);
+            }
+        }
     }
 }
