@@ -1,0 +1,70 @@
+using System;
+using global::HIUpdater.Devices;
+using global::HIUpdater.Utils;
+using Xunit;
+
+namespace Tests.HIUpdater
+{
+    public class Pic24UpdateTests
+    {
+        private static readonly string Programmer = System.Configuration.ConfigurationManager.AppSettings["PIC24HIDBootLdrProgExe"];
+
+        [Fact]
+        public void HiLinkLightApplicationIsSwitchedReadAndUpdated()
+        {
+            using (var standIn = new StandIn())
+            {
+                standIn.Attach("hll", "kind=hilink_light", "mode=app", "app=1.0.0", "boot=2.0.0", "serial=99");
+                Updates.Find(new HiLinkLightDeviceFactory(Programmer)).PrepareForFirmwareUpdate().Wait();
+                IDevice device = Updates.Find(new HiLinkLightDeviceFactory(Programmer));
+                Assert.True(device.IsReady);
+                Assert.Equal(new Version(1, 0, 0), device.DeviceInfo.InstalledAppVersion);
+                Assert.Equal(new Version(2, 0, 0), device.DeviceInfo.InstalledBootVersion);
+                Assert.Equal(99u, device.DeviceInfo.SerialNo);
+                Assert.True(Updates.Run(device));
+                var file = standIn.Read("hll");
+                Assert.Equal(new[] { "app", "1.1.0" }, new[] { file["mode"], file["app"] });
+            }
+        }
+
+        [Fact]
+        public void HiSensLightIsUpdatedFromItsBootloader()
+        {
+            using (var standIn = new StandIn())
+            {
+                standIn.Attach("hsl", "kind=hisens_light", "mode=boot", "app=1.0.0");
+                IDevice device = Updates.Find(new HiSensLightDeviceFactory(Programmer));
+                Assert.Equal(SupportedDeviceTypes.HISENS_LIGHT, device.DeviceInfo.DeviceType);
+                Assert.True(Updates.Run(device));
+                Assert.Equal("1.1.0", standIn.Read("hsl")["app"]);
+            }
+        }
+
+        [Theory]
+        [InlineData("fault=timeout", "Timeout while programming device")]
+        [InlineData("fault=deverror", "Communication error with device")]
+        public void ProgrammerExitCodesBecomeErrors(string fault, string message)
+        {
+            using (var standIn = new StandIn())
+            {
+                standIn.Attach("hll", "kind=hilink_light", "mode=boot", fault);
+                var programmer = new PIC24HIDBootLdrProg(Programmer, 0x16D0, 0x125E);
+                var e = Assert.ThrowsAny<Exception>(() => programmer.ProgramFirmware("fw_hilink_light.hex", default).Wait());
+                Assert.Equal(message, e.InnerException.Message);
+            }
+        }
+
+        [Fact]
+        public void MissingDeviceAndMissingFileAreReported()
+        {
+            using (var standIn = new StandIn())
+            {
+                var programmer = new PIC24HIDBootLdrProg(Programmer, 0x16D0, 0x125E);
+                Assert.Equal("Device not found", Assert.ThrowsAny<Exception>(() => programmer.GetDeviceInfo().Wait()).InnerException.Message);
+                standIn.Attach("hll", "kind=hilink_light", "mode=boot", "programmed=0.9.0");
+                Assert.Equal("Firmware file not found", Assert.ThrowsAny<Exception>(() => programmer.ProgramFirmware("missing.hex", default).Wait()).InnerException.Message);
+                Assert.Equal("Firmware verify failed", Assert.ThrowsAny<Exception>(() => programmer.Verify("fw_hilink_light.hex", default).Wait()).InnerException.Message);
+            }
+        }
+    }
+}
