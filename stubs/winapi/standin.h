@@ -82,6 +82,13 @@ void send_hex_error(devfile_t *d, const identity_t *id, uint16_t cmd, uint8_t co
 void settings_request(devfile_t *d, const identity_t *id, uint16_t cmd, const uint8_t *p, int len);
 void gykopro_request(devfile_t *d, const identity_t *id, uint16_t cmd, const uint8_t *p, int len);
 
+/* Battery values of a device file (settings.c): voltage, current, nominal and remaining capacity,
+ * remaining percent, temperature, charge cycles; a set (flag bits 31-30 charge cycles, 29 full
+ * discharge) gives 0 or an error code. */
+void battery_values(const devfile_t *d, int v[7]);
+int battery_rail(int voltage, int nominal);
+int battery_set(devfile_t *d, uint32_t flags, int cycles, int discharge);
+
 extern pthread_mutex_t g_lock;
 
 int utf16_to_utf8(const uint16_t *src, char *dst, int max);
