@@ -16,6 +16,7 @@ namespace Example
             switch (part)
             {
                 case "gykopro": return GykoProExample.Run(rest);
+                case "settings": return SettingsExample.Run(rest);
                 default:
                     Console.Error.WriteLine("usage: Example.exe PART ARGS");
                     return 2;
