@@ -5,7 +5,7 @@ set -e
 here=$(cd "$(dirname "$0")" && pwd)
 out="$here/bin"
 mkdir -p "$out"
-gcc -O2 -Wall -Wno-format-truncation -shared -fPIC -o "$out/libwinapi.so" "$here"/winapi/*.c -lX11 -lpthread
+gcc -O2 -Wall -Wno-format-truncation -shared -fPIC -o "$out/libwinapi.so" "$here"/winapi/*.c -lX11 -lpthread -lm
 lib="$out/libwinapi.so"
 {
     sed -e "s|<dllmap dll=\"i:kernel32.dll\">|<dllmap dll=\"i:kernel32.dll\" target=\"$lib\">|" \
