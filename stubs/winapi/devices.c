@@ -156,9 +156,9 @@ static void binary_request(devstate_t *s, devfile_t *d, const identity_t *id, ui
     int family_hi = strcmp(id->kind, "hilink") == 0 || strcmp(id->kind, "hisens") == 0;
 
     switch (cmd) {
-    case 0x0004: /* reset and activate the bootloader */
+    case 0x0004: /* reset and activate the bootloader; fault=noboot: it never comes up */
         send_binary(id, cmd, NULL, 0);
-        reenumerate(d, "boot");
+        reenumerate(d, strcmp(dev_get(d, "fault", ""), "noboot") == 0 ? "off" : "boot");
         return;
     case 0x0009: /* HW/SW information */
         send_binary(id, cmd, r, hwsw_info(d, id, r));
