@@ -520,6 +520,9 @@ static void gykopro_fw_request(devstate_t *s, devfile_t *d, const identity_t *id
         if (take > s->fw_expected - s->fw_received)
             take = s->fw_expected - s->fw_received;
         memcpy(s->fw_data + s->fw_received, p, take);
+        /* fault=md5: the image is damaged on its way to the flash */
+        if (take > 0 && strcmp(dev_get(d, "fault", ""), "md5") == 0)
+            s->fw_data[s->fw_received] ^= 0xFF;
         s->fw_received += take;
         r[0] = 1; /* continue */
         if (s->fw_received == s->fw_expected) {

@@ -189,5 +189,23 @@ namespace Tests.HIUpdater
                 Close(form);
             }
         }
+
+        [Fact]
+        public void ScanAfterASerialBootloaderUpdateStillFindsHidDevices()
+        {
+            using (var standIn = new StandIn())
+            {
+                standIn.Attach("gyko", "kind=gykopro", "mode=boot", "port=COM9");
+                MainForm form = Open();
+                WaitForDevice(form, "GYKOPRO");
+                Click(form, "btnUpdate");
+                Ui.WaitFor(() => form.Controls.Find("lbUpdateStatus", true)[0].Text == "The device has been updated successfully!", 30000, "success");
+                Click(form, "btnUpdate");
+                // The kept device is the serial one; the HID devices are compared with it.
+                standIn.Attach("a-hilink", "kind=hilink", "mode=boot", "app=1.2.0");
+                WaitForDevice(form, "HILINK");
+                Close(form);
+            }
+        }
     }
 }
