@@ -15,6 +15,7 @@ namespace Example
             string[] rest = args.Length > 1 ? new ArraySegment<string>(args, 1, args.Length - 1).ToArray() : new string[0];
             switch (part)
             {
+                case "dongle": return Dongle.Run(rest);
                 default:
                     Console.Error.WriteLine("usage: Example.exe PART ARGS");
                     return 2;

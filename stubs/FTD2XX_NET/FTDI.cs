@@ -81,6 +81,7 @@ namespace Valvorix.UsbLibrary.FTD2XX_NET
         {
             if (device == null)
                 return FT_STATUS.FT_DEVICE_NOT_OPENED;
+            device.Close();
             device = null;
             return FT_STATUS.FT_OK;
         }

@@ -218,7 +218,7 @@ namespace Valvorix.UsbLibrary
         {
             _ftdi.SetBitMode(16, 32);
             _ftdi.SetBitMode(17, 32);
-            return false;
+            return true;
         }
 
         /// <summary>
@@ -359,7 +359,8 @@ namespace Valvorix.UsbLibrary
                 }
                 if (cmd != null)
                 {
-                    BGAPISend(cmd.Command);
+                    uint written = 0u;
+                    _ftdi.Write(cmd.Command.Data, cmd.Command.Data.Length, ref written);
                     responseWaitList.Add(cmd);
                 }
 
