@@ -16,6 +16,7 @@ namespace Example
             switch (part)
             {
                 case "dongle": return Dongle.Run(rest);
+                case "ble": return Ble.Run(rest);
                 default:
                     Console.Error.WriteLine("usage: Example.exe PART ARGS");
                     return 2;

@@ -3,8 +3,9 @@
 // The adapter and the LE peripherals are device files in STANDIN_DEVICES:
 //   kind=ble_adapter   [le=0 for an adapter without Bluetooth LE]
 //   kind=ble_peripheral, address=12 hex digits, address_type=public|random, name=..., rssi=-60
-// A peripheral offers one GATT service with a write characteristic and a notify characteristic
-// and notifies back what is written to it; removing its file drops the connection.
+// A peripheral offers Laird's virtual serial port GATT service (569a1101-b87f-490c-92cb-
+// 11ba5ea5167c; the host writes to characteristic 569a2001-…, is notified on 569a2000-…) and
+// notifies back what is written to it; removing its file drops the connection.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
