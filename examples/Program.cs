@@ -15,6 +15,8 @@ namespace Example
             string[] rest = args.Length > 1 ? new ArraySegment<string>(args, 1, args.Length - 1).ToArray() : new string[0];
             switch (part)
             {
+                case "dongle": return Dongle.Run(rest);
+                case "ble": return Ble.Run(rest);
                 case "gykopro": return GykoProExample.Run(rest);
                 case "settings": return SettingsExample.Run(rest);
                 default:
