@@ -512,8 +512,15 @@ static void gykopro_fw_request(devstate_t *s, devfile_t *d, const identity_t *id
         send_hex(d, id, cmd, NULL, 0);
         return;
     case 0x4003: { /* firmware data; bytes past the announced length are not part of the image */
-        if (!s->fw_data) {
+        if (!s->fw_data || s->fw_done) {
             send_hex_error(d, id, cmd, 6);
+            return;
+        }
+        /* fault=short: the device takes the first chunk for the whole image */
+        if (strcmp(dev_get(d, "fault", ""), "short") == 0) {
+            s->fw_done = 1;
+            r[0] = 2;
+            send_hex(d, id, cmd, r, 1);
             return;
         }
         uint32_t take = (uint32_t)len;

@@ -41,18 +41,25 @@ namespace Tests.HIUpdater
         }
 
         [Fact]
+        public void ImageCompletedBeforeTheEndIsConfirmedWithoutMoreData()
+        {
+            using (var standIn = new StandIn())
+            {
+                // The device answers further data with an error, so the update fails if it goes on.
+                standIn.Attach("gyko", "kind=gykopro", "mode=app", "app=1.5.0", "fault=short");
+                Assert.True(Updates.Run(Updates.Find(new GykoProDeviceFactory())));
+            }
+        }
+
+        [Fact]
         public void SerialBootloaderIsUpdatedWithMcumgrAndReset()
         {
             using (var standIn = new StandIn())
             {
                 standIn.Attach("gyko", "kind=gykopro", "mode=boot", "port=COM9");
-                IDeviceUpdate updater = FindBootloaderPort().GetUpdater(System.AppDomain.CurrentDomain.BaseDirectory);
                 var progress = new List<int>();
-                updater.ProgressChanged += (s, e) => progress.Add(e.Percent);
-                bool? result = null;
-                updater.Completed += (s, success) => result = success;
-                updater.StartUpdate(false, System.Threading.CancellationToken.None).Wait();
-                Assert.True(result);
+                Assert.True(Updates.Run(FindBootloaderPort(), progress: progress));
+                // "62.5%" from mcumgr's output
                 Assert.Contains(62, progress);
                 var file = standIn.Read("gyko");
                 Assert.Equal(new[] { "app", "2.0.0" }, new[] { file["mode"], file["app"] });

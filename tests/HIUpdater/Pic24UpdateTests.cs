@@ -35,7 +35,10 @@ namespace Tests.HIUpdater
                 standIn.Attach("hsl", "kind=hisens_light", "mode=boot", "app=1.0.0");
                 IDevice device = Updates.Find(new HiSensLightDeviceFactory(Programmer));
                 Assert.Equal(SupportedDeviceTypes.HISENS_LIGHT, device.DeviceInfo.DeviceType);
-                Assert.True(Updates.Run(device));
+                var progress = new System.Collections.Generic.List<int>();
+                Assert.True(Updates.Run(device, progress: progress));
+                // "Progress:n" lines of the programmer
+                Assert.Contains(50, progress);
                 Assert.Equal("1.1.0", standIn.Read("hsl")["app"]);
             }
         }

@@ -32,9 +32,11 @@ namespace Tests.HIUpdater
         /// <summary>
         /// Runs the device's updater from the bundle beside the tests and returns Completed's result.
         /// </summary>
-        public static bool Run(IDevice device, bool forceFullUpdate = false)
+        public static bool Run(IDevice device, bool forceFullUpdate = false, System.Collections.Generic.List<int> progress = null)
         {
             IDeviceUpdate updater = device.GetUpdater(AppDomain.CurrentDomain.BaseDirectory);
+            if (progress != null)
+                updater.ProgressChanged += (s, e) => { lock (progress) progress.Add(e.Percent); };
             var completed = new TaskCompletionSource<bool>();
             updater.Completed += (s, success) => completed.TrySetResult(success);
             updater.StartUpdate(forceFullUpdate, CancellationToken.None).Wait();
