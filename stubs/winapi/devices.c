@@ -74,7 +74,7 @@ static int find_version(const uint8_t *data, size_t len, char *out, size_t max)
     return 0;
 }
 
-static void parse_version(const char *v, int out[3])
+void parse_version(const char *v, int out[3])
 {
     out[0] = out[1] = out[2] = 0;
     sscanf(v, "%d.%d.%d", &out[0], &out[1], &out[2]);
@@ -105,19 +105,19 @@ void send_binary_error(const identity_t *id, uint16_t cmd, uint8_t code)
     send_binary(id, 0x0001, p, 3);
 }
 
-static void put16(uint8_t *p, int v)
+void put16(uint8_t *p, int v)
 {
     p[0] = v & 0xFF;
     p[1] = (v >> 8) & 0xFF;
 }
 
-static void put32(uint8_t *p, uint32_t v)
+void put32(uint8_t *p, uint32_t v)
 {
     for (int i = 0; i < 4; i++)
         p[i] = (v >> (8 * i)) & 0xFF;
 }
 
-static uint32_t get32(const uint8_t *p)
+uint32_t get32(const uint8_t *p)
 {
     return p[0] | (p[1] << 8) | (p[2] << 16) | ((uint32_t)p[3] << 24);
 }

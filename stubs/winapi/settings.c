@@ -8,7 +8,6 @@
  * cycles, discharge. Commands it does not know are answered with the command error.
  */
 #include "standin.h"
-#include <stdio.h>
 #include <string.h>
 
 #define ERR_LENGTH 0x02
@@ -40,18 +39,6 @@ int battery_set(devfile_t *d, uint32_t flags, int cycles, int discharge)
         dev_set_int(d, "discharge", discharge);
     dev_save(d);
     return 0;
-}
-
-static void put_le16(uint8_t *p, int v)
-{
-    p[0] = v & 0xFF;
-    p[1] = (v >> 8) & 0xFF;
-}
-
-static void put_le32(uint8_t *p, uint32_t v)
-{
-    put_le16(p, v & 0xFFFF);
-    put_le16(p + 2, v >> 16);
 }
 
 static int le16(const uint8_t *p)
@@ -86,12 +73,12 @@ void settings_request(devfile_t *d, const identity_t *id, uint16_t cmd, const ui
     }
     switch (cmd) {
     case 0x0002: { /* HW/SW information: flags, circuit code, serial number, boot and app version */
-        int b[6] = { 0 };
-        sscanf(dev_get(d, "boot", "1.0.0"), "%d.%d.%d", &b[0], &b[1], &b[2]);
-        sscanf(dev_get(d, "app", "1.0.0"), "%d.%d.%d", &b[3], &b[4], &b[5]);
-        put_le32(r, 0xFFC00000u);
-        put_le16(r + 4, (int)dev_get_int(d, "circuit", 1));
-        put_le16(r + 6, (int)dev_get_int(d, "serial", 0));
+        int b[6];
+        parse_version(dev_get(d, "boot", "1.0.0"), b);
+        parse_version(dev_get(d, "app", "1.0.0"), b + 3);
+        put32(r, 0xFFC00000u);
+        put16(r + 4, (int)dev_get_int(d, "circuit", 1));
+        put16(r + 6, (int)dev_get_int(d, "serial", 0));
         for (int i = 0; i < 6; i++)
             r[8 + i] = (uint8_t)b[i];
         send_binary(id, cmd, r, 14);
@@ -103,9 +90,9 @@ void settings_request(devfile_t *d, const identity_t *id, uint16_t cmd, const ui
         send_binary(id, cmd, NULL, 0);
         return;
     case 0x0006: /* battery info: 16 flag bits, seven values */
-        put_le16(r, 0xFE00);
+        put16(r, 0xFE00);
         for (int i = 0; i < 7; i++)
-            put_le16(r + 2 + 2 * i, v[i]);
+            put16(r + 2 + 2 * i, v[i]);
         send_binary(id, cmd, r, 16);
         return;
     case 0x0007: /* charge cycles */
@@ -115,39 +102,39 @@ void settings_request(devfile_t *d, const identity_t *id, uint16_t cmd, const ui
     if (supply && cmd == 0x2006) {
         /* flags, seven values, supply rails (HiLink/HiSens 1V8 3V3 5V0, HiSmart 3V1, Light one),
          * full discharge at 25 (Light: at 20, right after its rail) */
-        put_le32(r, hi ? 0xFFFFF800u : 0xFFFF8000u);
+        put32(r, hi ? 0xFFFFF800u : 0xFFFF8000u);
         for (int i = 0; i < 7; i++)
-            put_le16(r + 4 + 2 * i, v[i]);
-        put_le16(r + 18, battery_rail(v[0], hi ? 1800 : hismart ? 3100 : 3300));
+            put16(r + 4 + 2 * i, v[i]);
+        put16(r + 18, battery_rail(v[0], hi ? 1800 : hismart ? 3100 : 3300));
         if (hi) {
-            put_le16(r + 20, battery_rail(v[0], 3300));
-            put_le16(r + 22, 5000); /* USB bus */
+            put16(r + 20, battery_rail(v[0], 3300));
+            put16(r + 22, 5000); /* USB bus */
         }
         r[light ? 20 : 25] = (uint8_t)dev_get_int(d, "discharge", 0);
         send_binary(id, cmd, r, light ? 21 : 36);
         return;
     }
     if (supply) { /* flags, charge cycles, full discharge */
-        reply_set(id, cmd, battery_set(d, (uint32_t)le16(p) | ((uint32_t)le16(p + 2) << 16), le16(p + 4), p[6]));
+        reply_set(id, cmd, battery_set(d, get32(p), le16(p + 4), p[6]));
         return;
     }
     if (beacon && cmd == 0x2004) {
         /* flags, radio power, address type (random static), address from the serial number, group,
          * bib number, round counter */
         int serial = (int)dev_get_int(d, "serial", 0);
-        put_le32(r, 0xFFF80000u);
+        put32(r, 0xFFF80000u);
         r[4] = (uint8_t)dev_get_int(d, "power", 6);
         r[5] = 1;
-        put_le16(r + 6, serial);
+        put16(r + 6, serial);
         r[11] = 0xC0;
         r[12] = (uint8_t)dev_get_int(d, "group", 0);
-        put_le16(r + 13, (int)dev_get_int(d, "bib", 0));
-        put_le16(r + 15, (int)dev_get_int(d, "round", 0));
+        put16(r + 13, (int)dev_get_int(d, "bib", 0));
+        put16(r + 15, (int)dev_get_int(d, "round", 0));
         send_binary(id, cmd, r, 36);
         return;
     }
     if (beacon) { /* flags: power, group, bib number, round counter */
-        uint32_t flags = (uint32_t)le16(p) | ((uint32_t)le16(p + 2) << 16);
+        uint32_t flags = get32(p);
         if ((flags & 0x80000000u) && p[4] > 13) {
             send_binary_error(id, cmd, ERR_PARAMETER);
             return;

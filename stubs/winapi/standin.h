@@ -85,6 +85,12 @@ void gykopro_request(devfile_t *d, const identity_t *id, uint16_t cmd, const uin
 /* Battery values of a device file (settings.c): voltage, current, nominal and remaining capacity,
  * remaining percent, temperature, charge cycles; a set (flag bits 31-30 charge cycles, 29 full
  * discharge) gives 0 or an error code. */
+/* Little-endian fields, and "x.y.z" versions of the device file. */
+void put16(uint8_t *p, int v);
+void put32(uint8_t *p, uint32_t v);
+uint32_t get32(const uint8_t *p);
+void parse_version(const char *v, int out[3]);
+
 void battery_values(const devfile_t *d, int v[7]);
 int battery_rail(int voltage, int nominal);
 int battery_set(devfile_t *d, uint32_t flags, int cycles, int discharge);
