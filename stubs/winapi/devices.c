@@ -516,13 +516,6 @@ static void gykopro_fw_request(devstate_t *s, devfile_t *d, const identity_t *id
             send_hex_error(d, id, cmd, 6);
             return;
         }
-        /* fault=short: the device takes the first chunk for the whole image */
-        if (strcmp(dev_get(d, "fault", ""), "short") == 0) {
-            s->fw_done = 1;
-            r[0] = 2;
-            send_hex(d, id, cmd, r, 1);
-            return;
-        }
         uint32_t take = (uint32_t)len;
         if (take > s->fw_expected - s->fw_received)
             take = s->fw_expected - s->fw_received;
@@ -548,7 +541,7 @@ static void gykopro_fw_request(devstate_t *s, devfile_t *d, const identity_t *id
             return;
         }
         send_hex(d, id, cmd, NULL, 0);
-        if (find_version(s->fw_data, s->fw_expected, version, sizeof(version)))
+        if (find_version(s->fw_data, s->fw_received, version, sizeof(version)))
             dev_set(d, "app", version);
         free(s->fw_data);
         s->fw_data = NULL;

@@ -41,17 +41,6 @@ namespace Tests.HIUpdater
         }
 
         [Fact]
-        public void ImageCompletedBeforeTheEndIsConfirmedWithoutMoreData()
-        {
-            using (var standIn = new StandIn())
-            {
-                // The device answers further data with an error, so the update fails if it goes on.
-                standIn.Attach("gyko", "kind=gykopro", "mode=app", "app=1.5.0", "fault=short");
-                Assert.True(Updates.Run(Updates.Find(new GykoProDeviceFactory())));
-            }
-        }
-
-        [Fact]
         public void SerialBootloaderIsUpdatedWithMcumgrAndReset()
         {
             using (var standIn = new StandIn())

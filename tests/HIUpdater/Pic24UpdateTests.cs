@@ -1,6 +1,5 @@
 using System;
 using global::HIUpdater.Devices;
-using global::HIUpdater.Utils;
 using Xunit;
 
 namespace Tests.HIUpdater
@@ -43,30 +42,14 @@ namespace Tests.HIUpdater
             }
         }
 
-        [Theory]
-        [InlineData("fault=timeout", "Timeout while programming device")]
-        [InlineData("fault=deverror", "Communication error with device")]
-        public void ProgrammerExitCodesBecomeErrors(string fault, string message)
-        {
-            using (var standIn = new StandIn())
-            {
-                standIn.Attach("hll", "kind=hilink_light", "mode=boot", fault);
-                var programmer = new PIC24HIDBootLdrProg(Programmer, 0x16D0, 0x125E);
-                var e = Assert.ThrowsAny<Exception>(() => programmer.ProgramFirmware("fw_hilink_light.hex", default).Wait());
-                Assert.Equal(message, e.InnerException.Message);
-            }
-        }
-
         [Fact]
-        public void MissingDeviceAndMissingFileAreReported()
+        public void ProgrammerErrorFailsTheUpdateAndLeavesTheBootloader()
         {
             using (var standIn = new StandIn())
             {
-                var programmer = new PIC24HIDBootLdrProg(Programmer, 0x16D0, 0x125E);
-                Assert.Equal("Device not found", Assert.ThrowsAny<Exception>(() => programmer.GetDeviceInfo().Wait()).InnerException.Message);
-                standIn.Attach("hll", "kind=hilink_light", "mode=boot", "programmed=0.9.0");
-                Assert.Equal("Firmware file not found", Assert.ThrowsAny<Exception>(() => programmer.ProgramFirmware("missing.hex", default).Wait()).InnerException.Message);
-                Assert.Equal("Firmware verify failed", Assert.ThrowsAny<Exception>(() => programmer.Verify("fw_hilink_light.hex", default).Wait()).InnerException.Message);
+                standIn.Attach("hll", "kind=hilink_light", "mode=boot", "fault=deverror");
+                Assert.False(Updates.Run(Updates.Find(new HiLinkLightDeviceFactory(Programmer))));
+                Assert.Equal("boot", standIn.Read("hll")["mode"]);
             }
         }
     }

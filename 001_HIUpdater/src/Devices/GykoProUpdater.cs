@@ -166,7 +166,7 @@ namespace HIUpdater.Devices
                         }
                         // For example, 3840 of 12800 bytes sent reports 30.
                         DoProgressChanged((int)((float)fileStream.Position / (float)fileStream.Length * 100f));
-                        // The device may report COMPLETED before the file is exhausted, and the
+                        // The device may report FWUPDATE_DATA_SUCCESS before the file is exhausted, and the
                         // remaining bytes are then not sent.
                         if (dsRes.Status == FwUpdateSendDataStatusEnum.FWUPDATE_DATA_SUCCESS)
                         {
