@@ -6,7 +6,6 @@
 //     endpoint for a remote device present (file kind=bt_remote), result 1 and no endpoint
 //     otherwise
 //   class 11 method 2, endpoint close (endpoint): result, endpoint; result 1 if it is not open
-//   any other command: result 0
 // CBUS0 driven low and released (SetBitMode 0x10, 0x11 in mode 0x20) resets the module, which
 // closes its endpoints and, booted, sends the event frame 0xA0, 6, class 1, method 0 with the
 // version of file key fw (default 1.0.0) as three 16-bit little-endian numbers.
@@ -46,7 +45,7 @@ namespace Valvorix.UsbLibrary.FTD2XX_NET
 
         private void Command(byte cls, byte method, byte[] payload)
         {
-            byte[] reply = { 0, 0 };
+            byte[] reply;
             if (cls == 4 && method == 0 && payload.Length >= 6)
             {
                 Remote remote = Remote.Find(string.Concat(payload.Take(6).Reverse().Select(b => b.ToString("X2"))));
@@ -63,6 +62,8 @@ namespace Valvorix.UsbLibrary.FTD2XX_NET
             }
             else if (cls == 11 && method == 2 && payload.Length == 1)
                 reply = new byte[] { (byte)(endpoints.Remove(payload[0]) ? 0 : 1), 0, payload[0] };
+            else
+                return;
             Send(new byte[] { 0x20, (byte)reply.Length, cls, method }.Concat(reply).ToArray());
         }
 

@@ -30,12 +30,10 @@ namespace Windows.Devices.Bluetooth
     {
         Public = 0,
         Random = 1,
-        Unspecified = 2,
     }
 
     public enum BluetoothCacheMode
     {
-        Cached = 0,
         Uncached = 1,
     }
 
@@ -154,9 +152,7 @@ namespace Windows.Devices.Bluetooth.Advertisement
     {
         Created = 0,
         Started = 1,
-        Stopping = 2,
         Stopped = 3,
-        Aborted = 4,
     }
 
     public class BluetoothLEAdvertisement
@@ -224,7 +220,6 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
 
     public enum GattClientCharacteristicConfigurationDescriptorValue
     {
-        None = 0,
         Notify = 1,
     }
 
@@ -242,7 +237,6 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
 
     public class GattCharacteristicsResult
     {
-        public GattCommunicationStatus Status { get; internal set; }
         public IReadOnlyList<GattCharacteristic> Characteristics { get; internal set; }
     }
 
@@ -275,7 +269,6 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
         {
             return new AsyncOperation<GattCharacteristicsResult>(() => new GattCharacteristicsResult
             {
-                Status = GattCommunicationStatus.Success,
                 Characteristics = characteristics,
             });
         }

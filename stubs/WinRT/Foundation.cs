@@ -46,16 +46,14 @@ namespace Windows.Storage.Streams
 {
     public interface IBuffer
     {
-        uint Capacity { get; }
-        uint Length { get; set; }
+        uint Length { get; }
     }
 
     internal class Buffer : IBuffer
     {
         public byte[] Data;
 
-        public uint Capacity { get { return (uint)Data.Length; } }
-        public uint Length { get { return (uint)Data.Length; } set { Array.Resize(ref Data, (int)value); } }
+        public uint Length { get { return (uint)Data.Length; } }
     }
 
     public class DataWriter
@@ -84,8 +82,6 @@ namespace Windows.Storage.Streams
         {
             this.data = data;
         }
-
-        public uint UnconsumedBufferLength { get { return (uint)(data.Length - position); } }
 
         public static DataReader FromBuffer(IBuffer buffer)
         {

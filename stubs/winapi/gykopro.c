@@ -169,7 +169,7 @@ void gykopro_request(devfile_t *d, const identity_t *id, uint16_t cmd, const uin
     static const long gyros[] = { 125, 250, 500, 1000, 2000, 0 };
     stream_t *s = stream_of(d);
     int streaming = dev_get_int(d, "streaming", 0) != 0;
-    int need = cmd == 0x3001 ? 15 : cmd == 0x2007 ? 7 : cmd == 0x3005 || cmd == 0x3006 ? 2 : 0;
+    int need = cmd == 0x3001 ? 15 : cmd == 0x3005 || cmd == 0x3006 ? 2 : 0;
     uint8_t r[32], *q = r;
     memset(r, 0, sizeof(r));
 
@@ -251,14 +251,6 @@ void gykopro_request(devfile_t *d, const identity_t *id, uint16_t cmd, const uin
         q = put_be16(q, battery_rail(v[0], 3100));
         *q = (uint8_t)dev_get_int(d, "discharge", 0);
         send_hex(d, id, cmd, r, 25);
-        return;
-    }
-    case 0x2007: { /* set: 4-byte flags, charge cycles, full discharge */
-        int err = battery_set(d, ((uint32_t)be16(p) << 16) | be16(p + 2), be16(p + 4), p[6]);
-        if (err)
-            send_hex_error(d, id, cmd, (uint8_t)err);
-        else
-            send_hex(d, id, cmd, NULL, 0);
         return;
     }
     case 0x5000: /* start the self-test; the sensor must be still */

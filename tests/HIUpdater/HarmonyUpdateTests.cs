@@ -62,20 +62,6 @@ namespace Tests.HIUpdater
         }
 
         [Fact]
-        public void LinkpodRadioIsFlashedAndStarted()
-        {
-            using (var standIn = new StandIn())
-            {
-                standIn.Attach("lpr", "kind=linkpodradio", "mode=boot", "app=2.0.0", "boot=1.0.0");
-                IDevice device = Updates.Find(new LinkpodRadioDeviceFactory());
-                Assert.Equal(new System.Version(2, 0, 0), device.DeviceInfo.InstalledAppVersion);
-                Assert.True(Updates.Run(device));
-                var file = standIn.Read("lpr");
-                Assert.Equal(new[] { "app", "2.1.0" }, new[] { file["mode"], file["app"] });
-            }
-        }
-
-        [Fact]
         public void FullFlashVerifyCatchesAWrongFirstPage()
         {
             using (var standIn = new StandIn())

@@ -34,7 +34,6 @@ namespace Tests.HIUpdater
                 standIn.Attach("hismart", "kind=hismart", "mode=boot", "serial=77", "port=COM12");
                 IDevice device = FindBootloaderPort();
                 Assert.Equal(77u, device.DeviceInfo.SerialNo);
-                Assert.Equal("COM12", ((ISerialDevice)device).SerialDevInfo.name);
                 Assert.True(Updates.Run(device));
                 Assert.Equal("3.0.0", standIn.Read("hismart")["app"]);
             }

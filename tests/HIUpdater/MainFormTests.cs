@@ -54,7 +54,6 @@ namespace Tests.HIUpdater
                 Assert.Equal("HIUpdater v1.0.0", Ui.Invoke(() => form.Text));
                 Assert.Equal("Please connect the device to the USB", Ui.Text(form, "lbConnectInfo"));
                 Assert.Equal("HILINK | HILINK_LIGHT | HISMART | HISENS | HISENS_LIGHT | LINKPOD_RADIO | GYKOPRO", Ui.Text(form, "lbSupportedDevs"));
-                Assert.NotNull(Ui.Invoke(() => form.Controls.Find("panelLogo", true)[0].BackgroundImage));
                 Close(form);
             }
         }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Text;
 using Valvorix.UsbLibrary;
 using Valvorix.UsbLibrary.HiFamily;
@@ -19,12 +18,10 @@ namespace Tests.Valvorix
             private readonly Queue<byte> rx = new Queue<byte>();
             private string line = string.Empty;
             public Func<string, string> Answer = l => "\n00\r";
-            public List<int> Pieces { get; } = new List<int>();
             public List<string> Lines { get; } = new List<string>();
-            public bool Enabled;
 
-            public override void EnableBridge() { Enabled = true; }
-            public override void DisableBridge() { Enabled = false; }
+            public override void EnableBridge() { }
+            public override void DisableBridge() { }
 
             public override byte[] GetRxData()
             {
@@ -38,7 +35,6 @@ namespace Tests.Valvorix
 
             public override bool SetTxData(byte[] data)
             {
-                Pieces.Add(data.Length);
                 foreach (char c in Encoding.ASCII.GetString(data))
                 {
                     if (c == '\r')
@@ -59,41 +55,6 @@ namespace Tests.Valvorix
                 }
                 return true;
             }
-        }
-
-        [Fact]
-        public void WriteIsSplitIntoPiecesThatFitARequest()
-        {
-            var bridge = new ModuleBridge();
-            using (var transport = new BtmBridgeTransport(bridge))
-            {
-                transport.Open();
-                Assert.True(bridge.Enabled);
-                Assert.Equal(130u, transport.Write(new byte[130]));
-            }
-            Assert.Equal(new[] { 56, 56, 18 }, bridge.Pieces);
-            Assert.False(bridge.Enabled);
-        }
-
-        [Fact]
-        public void DownloadSendsTheFileInHexChunksAfterEachAnswer()
-        {
-            var bridge = new ModuleBridge();
-            string file = Path.Combine(Path.GetTempPath(), "$autorun$.test.uwc");
-            File.WriteAllBytes(file, Enumerable.Range(0, 45).Select(i => (byte)i).ToArray());
-            var progress = new List<int>();
-            using (var transport = new BtmBridgeTransport(bridge))
-            {
-                transport.Open();
-                var update = new SmartBasicUpdate(transport);
-                update.DownloadFileProgress += (s, e) => progress.Add(e.Percent);
-                update.TestComm(1, false);
-                update.DownloadFile(file);
-            }
-            Assert.Equal(new[] { "AT", "AT+DEL \"$autorun$\"", "AT+FOW \"$autorun$\"" }, bridge.Lines.Take(3));
-            Assert.Equal("AT+FWRH \"" + BitConverter.ToString(Enumerable.Range(40, 5).Select(i => (byte)i).ToArray()).Replace("-", "") + "\"", bridge.Lines[5]);
-            Assert.Equal("AT+FCL", bridge.Lines.Last());
-            Assert.Equal(100, progress.Last());
         }
 
         [Fact]

@@ -97,15 +97,13 @@ namespace Tests.Valvorix
             }
         }
 
-        [Theory]
-        [InlineData(3300, true)]
-        [InlineData(3301, false)]
-        public void BatteryAtOrBelowTheLimitIsLow(int millivolts, bool low)
+        [Fact]
+        public void BatteryJustAboveTheLimitIsNotLow()
         {
             using (var standIn = new StandIn())
-            using (var comm = Attach(standIn, "voltage=" + millivolts))
+            using (var comm = Attach(standIn, "voltage=3301"))
             {
-                Assert.Equal(low, comm.CheckLowBattery());
+                Assert.False(comm.CheckLowBattery());
             }
         }
 

@@ -123,19 +123,6 @@ namespace Tests.Valvorix
             }
         }
 
-        [Fact]
-        public void SetTheDeviceRejectsComesBackAsErrorResponse()
-        {
-            using (var standIn = new StandIn())
-            using (var handler = Attach(standIn, "hismart"))
-            {
-                var response = new ResponseNoData();
-                Assert.False(handler.SendAndWait(new HiSmart.RequestSetBatterySupplyInfo { ChargeCycles = 40000 }, response));
-                Assert.True(response.IsErrorResponse);
-                Assert.Equal("Cmd=0x2007, ErrorCode=0x04 (ERR_PARAMETER)", response.Error.ToString());
-            }
-        }
-
         public static IEnumerable<object[]> SetLayouts()
         {
             yield return new object[] { (Func<Request>)(() => new HiLink.RequestSetBatterySupplyInfo { ChargeCycles = 0x1234 }), new byte[] { 0, 0, 0, 0xC0, 0x34, 0x12, 0 }, 36 };

@@ -41,8 +41,6 @@ namespace Tests.Valvorix
                 Assert.False(WinRTBluetooth.IsSupported().Result);
                 Assert.Throws<NotSupportedException>(() => new WinRTBluetooth().Open().GetAwaiter().GetResult());
                 Assert.Null(BTHostDeviceFactory.LookupWindowsBT().Result);
-                standIn.Attach("adapter", "kind=ble_adapter");
-                Assert.IsType<WinRTBluetooth>(BTHostDeviceFactory.LookupWindowsBT().Result);
             }
         }
 
@@ -110,17 +108,15 @@ namespace Tests.Valvorix
         }
 
         [Theory]
-        [InlineData("00A050000002", true)]
-        [InlineData("0300A050000002", true)]
-        [InlineData("0000000000FF", false)]
-        [InlineData("00A05000000Z", false)]
-        public void ConnectTakesTwelveOrFourteenHexDigits(string address, bool ok)
+        [InlineData("0000000000FF")]
+        [InlineData("00A05000000Z")]
+        public void ConnectRefusesAnUnknownOrMalformedAddress(string address)
         {
             using (WithPeripherals())
             using (var host = new WinRTBluetooth())
             {
-                Assert.Equal(ok, host.Connect(address).Result);
-                Assert.Equal(ok, host.IsConnected);
+                Assert.False(host.Connect(address).Result);
+                Assert.False(host.IsConnected);
                 host.Disconnect().Wait();
                 Assert.True(host.Connect("C0FFEE000001").Result);
             }

@@ -24,15 +24,6 @@ namespace HIUpdater.Properties {
             }
         }
         
-        internal static global::System.Globalization.CultureInfo Culture {
-            get {
-                return resourceCulture;
-            }
-            set {
-                resourceCulture = value;
-            }
-        }
-        
         internal static System.Drawing.Bitmap MG_ProductBranding_HILINK {
             get {
                 object obj = ResourceManager.GetObject("MG_ProductBranding_HILINK", resourceCulture);

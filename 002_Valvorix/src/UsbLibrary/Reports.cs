@@ -5,14 +5,7 @@ namespace Valvorix.UsbLibrary
     /// </summary>
     public abstract class Report
     {
-        protected HIDDevice Device { get; private set; }
-
         public byte[] Buffer { get; protected set; }
-
-        protected Report(HIDDevice oDev)
-        {
-            Device = oDev;
-        }
     }
 
     /// <summary>
@@ -20,7 +13,7 @@ namespace Valvorix.UsbLibrary
     /// </summary>
     public abstract class InputReport : Report
     {
-        protected InputReport(HIDDevice oDev) : base(oDev)
+        protected InputReport(HIDDevice oDev)
         {
         }
 
@@ -38,7 +31,7 @@ namespace Valvorix.UsbLibrary
     /// </summary>
     public abstract class OutputReport : Report
     {
-        protected OutputReport(HIDDevice oDev) : base(oDev)
+        protected OutputReport(HIDDevice oDev)
         {
             Buffer = new byte[oDev.OutputReportLength];
         }

@@ -179,7 +179,7 @@ namespace Valvorix.UsbLibrary.BluetoothWindows
         /// Reports each advertisement that passes the filter until the timeout ends or
         /// StopDiscovery cancels it.
         /// </summary>
-        public async Task Discovery(TimeSpan timeout, IBTDiscoveryFilter? filter = null)
+        public async Task Discovery(TimeSpan timeout, IBTDiscoveryFilter filter = null)
         {
             if (IsDiscoveryRunning)
             {
@@ -201,7 +201,7 @@ namespace Valvorix.UsbLibrary.BluetoothWindows
                     RSSI = args.RawSignalStrengthInDBm,
                     DeviceIdent = args.Advertisement.LocalName
                 };
-                if (filter == null || filter.Filter(info))
+                if (filter is null || filter.Filter(info))
                 {
                     var discoveryArgs = new BTDiscoveryEventArgs { DeviceInfo = info, Filter = filter };
                     DeviceDiscovered?.Invoke(this, discoveryArgs);
