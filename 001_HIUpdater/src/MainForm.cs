@@ -214,6 +214,7 @@ namespace HIUpdater
 
 				lbBottom2.Text = sb.ToString();
 
+				updateControl?.Dispose();
 				updateControl = new ControlFwUpdate(device.GetUpdater(AppDomain.CurrentDomain.BaseDirectory));
 				panelContent.Controls.Add(updateControl);
 				updateControl.Dock = System.Windows.Forms.DockStyle.Fill;

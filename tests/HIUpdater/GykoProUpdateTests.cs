@@ -46,8 +46,11 @@ namespace Tests.HIUpdater
             using (var standIn = new StandIn())
             {
                 standIn.Attach("gyko", "kind=gykopro", "mode=boot", "port=COM9");
+                IDevice device = FindBootloaderPort();
+                // A serial device has no HID path to hash.
+                Assert.Single(new HashSet<IDevice> { device });
                 var progress = new List<int>();
-                Assert.True(Updates.Run(FindBootloaderPort(), progress: progress));
+                Assert.True(Updates.Run(device, progress: progress));
                 // "62.5%" from mcumgr's output
                 Assert.Contains(62, progress);
                 var file = standIn.Read("gyko");

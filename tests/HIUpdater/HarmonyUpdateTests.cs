@@ -1,3 +1,6 @@
+using System;
+using System.IO;
+using System.Threading;
 using global::HIUpdater.Devices;
 using Xunit;
 
@@ -58,6 +61,29 @@ namespace Tests.HIUpdater
                 standIn.Attach("hilink", "kind=hilink", "mode=boot", "app=1.2.0", "script=1.0.0", "fault=btsettings");
                 Assert.False(Updates.Run(Updates.Find(new HiLinkDeviceFactory())));
                 Assert.Equal("1.0.0", standIn.Read("hilink")["script"]);
+            }
+        }
+
+        [Fact]
+        public void MissingVersionFileStillCompletesTheUpdateAsFailed()
+        {
+            using (var standIn = new StandIn())
+            {
+                standIn.Attach("lpr", "kind=linkpodradio", "mode=boot", "app=2.0.0");
+                IDeviceUpdate updater = Updates.Find(new LinkpodRadioDeviceFactory()).GetUpdater(AppDomain.CurrentDomain.BaseDirectory);
+                string versionFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "fw_lpr.txt");
+                File.Move(versionFile, versionFile + ".away");
+                try
+                {
+                    bool? completed = null;
+                    updater.Completed += (s, success) => completed = success;
+                    updater.StartUpdate(false, CancellationToken.None).Wait();
+                    Assert.Equal(false, completed);
+                }
+                finally
+                {
+                    File.Move(versionFile + ".away", versionFile);
+                }
             }
         }
 

@@ -62,6 +62,9 @@ namespace HIUpdater.Devices
         {
             try
             {
+                // Must be set before anything can throw, because HandleCompleted ignores calls
+                // while this is false.
+                _isRunning = true;
                 // Any exception from here on, including one from reading the version file, is
                 // reported as a failed update.
                 Trace.WriteLine($"{_device.DeviceInfo.DeviceType.ToString()}: Starting update, installed fw version {_device.DeviceInfo.InstalledAppVersion.ToString()}, upgrading to {GetFirmwareVersion().ToString()}");
@@ -69,9 +72,6 @@ namespace HIUpdater.Devices
                 {
                     Trace.WriteLine("Full update forced");
                 }
-                // Must be set before HandleUpdate runs, because HandleCompleted ignores calls
-                // while this is false.
-                _isRunning = true;
                 await HandleUpdate(forceFullUpdate, ctk);
                 HandleCompleted(true);
             }
@@ -143,7 +143,7 @@ namespace HIUpdater.Devices
             var timeoutTokenSrc = CancellationTokenSource.CreateLinkedTokenSource(ctk);
             timeoutTokenSrc.CancelAfter(timeout);
             var timeoutToken = timeoutTokenSrc.Token;
-            return Task.Run(() =>
+            var wait = Task.Run(() =>
             {
                 Trace.WriteLine($"Waiting for device (timeout: {(int)timeout.TotalSeconds}s)");
                 long start = Stopwatch.GetTimestamp();
@@ -164,6 +164,8 @@ namespace HIUpdater.Devices
                 }
                 throw new TimeoutException("Timeout waiting for device");
             }, timeoutToken);
+            wait.ContinueWith(t => timeoutTokenSrc.Dispose());
+            return wait;
         }
 
 

@@ -135,11 +135,11 @@ namespace HIUpdater.Devices
         }
 
         /// <summary>
-        /// Must agree with Equals, which compares by HID device path.
+        /// Must agree with Equals, which compares by HID device path; a serial device has none.
         /// </summary>
         public override int GetHashCode()
         {
-            return _hidDeviceInfo.DevicePath.GetHashCode();
+            return _hidDeviceInfo?.DevicePath.GetHashCode() ?? 0;
         }
     }
 }

@@ -105,6 +105,7 @@ namespace HIUpdater.Devices
                     }
                 }
             }
+            upload.OutputStream.Dispose();
             // A non-zero exit code from the tool fails the update.
             int res = await upload.Task;
             if (res != 0)

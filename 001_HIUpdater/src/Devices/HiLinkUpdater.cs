@@ -163,7 +163,7 @@ namespace HIUpdater.Devices
                 var response = new Valvorix.MicrochipHarmony.ResponseNoData();
                 // The reply is given only one second.
                 bool ret = handler.SendAndWait(request, response, timeoutMilliSec: 1000); 
-                if (!ret && !response.IsValid)
+                if (!ret || !response.IsValid)
                     throw new Exception("Failed starting application");
 
                 // The transport is released before waiting up to 20 seconds for the device to

@@ -213,12 +213,14 @@ namespace HIUpdater.Utils
                 };
 
 
-                // Exit is reported only because EnableRaisingEvents is set; the process is
+                // Exit is reported only because EnableRaisingEvents is set; WaitForExit lets the
+                // output lines still being delivered reach DevInfo first, and the process is
                 // disposed here once its result has been taken.
                 process.Exited += (object sender, EventArgs args) =>
                 {
                     try
                     {
+                        process.WaitForExit();
                         ThrowOnExitCodeError(process.ExitCode);
                         tcs.SetResult(DevInfo);
                     }

@@ -59,6 +59,7 @@ namespace HIUpdater.Utils
             // keeps a late exit from failing after a cancellation.
             process.Exited += (s, a) => { 
                 tskSource.TrySetResult(process.ExitCode); 
+                process.Dispose();
             };
 
             // Cancelling only completes the task as canceled; the tool process keeps running.
@@ -82,7 +83,7 @@ namespace HIUpdater.Utils
             TaskCompletionSource<int> tskSource = new TaskCompletionSource<int>();
 
             process.EnableRaisingEvents = true;
-            process.Exited += (s, a) => { tskSource.TrySetResult(process.ExitCode); };
+            process.Exited += (s, a) => { tskSource.TrySetResult(process.ExitCode); process.Dispose(); };
 
             ctk.Register(() => { tskSource.TrySetCanceled(); });
 
