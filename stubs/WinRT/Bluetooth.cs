@@ -1,7 +1,7 @@
 // Stand-in for the Windows Runtime Bluetooth LE API (Windows.Devices.Bluetooth and its
 // Advertisement and GenericAttributeProfile namespaces), with only the members Valvorix calls.
 // The adapter and the LE peripherals are device files in STANDIN_DEVICES:
-//   kind=ble_adapter   [le=0 for an adapter without Bluetooth LE]
+//   kind=ble_adapter   [le=0 for an adapter without Bluetooth LE], [address=12 hex digits]
 //   kind=ble_peripheral, address=12 hex digits, address_type=public|random, name=..., rssi=-60
 // A peripheral offers Laird's virtual serial port GATT service (569a1101-b87f-490c-92cb-
 // 11ba5ea5167c; the host writes to characteristic 569a2001-…, is notified on 569a2000-…) and
@@ -72,6 +72,8 @@ namespace Windows.Devices.Bluetooth
     {
         public bool IsLowEnergySupported { get; private set; }
 
+        public ulong BluetoothAddress { get; private set; }
+
         public static IAsyncOperation<BluetoothAdapter> GetDefaultAsync()
         {
             return new AsyncOperation<BluetoothAdapter>(() =>
@@ -79,7 +81,11 @@ namespace Windows.Devices.Bluetooth
                 var adapter = DeviceFolder.Devices("ble_adapter").FirstOrDefault();
                 if (adapter == null)
                     return null;
-                return new BluetoothAdapter { IsLowEnergySupported = DeviceFolder.Get(adapter, "le", "1") != "0" };
+                return new BluetoothAdapter
+                {
+                    IsLowEnergySupported = DeviceFolder.Get(adapter, "le", "1") != "0",
+                    BluetoothAddress = BluetoothLEDevice.ParseAddress(DeviceFolder.Get(adapter, "address", "0"))
+                };
             });
         }
     }

@@ -94,9 +94,12 @@ namespace Tests.Valvorix
                     Assert.Equal("0", standIn.Read("radio")["sfc"]);
                     Assert.Equal(2, Discover(dongle, null).Count);
 
+                    var connected = new ManualResetEventSlim();
                     var disconnected = new ManualResetEventSlim();
+                    dongle.Connected += (s, e) => connected.Set();
                     dongle.Disconnected += (s, e) => disconnected.Set();
                     Assert.True(dongle.Connect("0016A4000002").Result);
+                    Assert.True(connected.IsSet);
                     Assert.Equal(1, dongle.LastBLEConnID);
                     Assert.Equal("ping\r\n", Echo(dongle, "ping\r\n"));
                     dongle.Disconnect().Wait();
@@ -166,6 +169,10 @@ namespace Tests.Valvorix
                     Assert.Throws<Exception>(() => dongle.BTConnectSPP(new byte[] { 0x00, 0x16, 0xA4, 0, 0, 0x01 }));
                     dongle.BTDisconnect();
                     Assert.True(dongle.BTConnectSPP(new byte[] { 0x00, 0x16, 0xA4, 0, 0, 0x01 }));
+
+                    dongle.StartDiscovery(1, null);
+                    Assert.True(System.Threading.Tasks.Task.Run(() => dongle.StopDiscovery()).Wait(2000));
+                    Assert.False(dongle.DiscoveryInProgress);
                 }
             }
         }
@@ -182,7 +189,11 @@ namespace Tests.Valvorix
             var dongle = BTDongleCreator.TryCreate(new FTDI.FT_DEVICE_INFO_NODE { ID = id, SerialNumber = serial });
             Assert.Equal(article, (dongle as IHasProductInfo)?.ProductInfo.Article);
             if (dongle != null)
+            {
                 Assert.Equal(serialNo, ((IHasProductInfo)dongle).ProductInfo.SerialNo);
+                // Serial 0 matches any serial, in a set too.
+                Assert.Contains(new ProductInfo(article), new HashSet<ProductInfo> { ((IHasProductInfo)dongle).ProductInfo });
+            }
             else
                 Assert.Throws<BTDongleCreatorException>(() => BTDongleCreator.Create(new FTDI.FT_DEVICE_INFO_NODE { ID = id, SerialNumber = serial }));
         }
@@ -228,6 +239,17 @@ namespace Tests.Valvorix
             var dongle = new LairdDongle(transport, false) { ConnectRetries = 2, ConnectTimeout = 200 };
             Assert.True(dongle.Connect("0016A4000001").Result);
             Assert.Equal("0016A4000001", dongle.RemoteMacAddress);
+            // A disposed data-mode wrapper no longer forwards; one made after it still does.
+            var disposed = new BTDongleDataModeTransport(dongle);
+            var kept = new BTDongleDataModeTransport(dongle);
+            int forwarded = 0;
+            var received = new ManualResetEventSlim();
+            disposed.DataReceived += (s, e) => forwarded++;
+            kept.DataReceived += (s, e) => received.Set();
+            disposed.Dispose();
+            transport.Receive(Encoding.ASCII.GetBytes("data"));
+            Assert.True(received.Wait(2000));
+            Assert.Equal(0, forwarded);
 
             var silent = new FakeTransport();
             var other = new LairdDongle(silent, false) { ConnectRetries = 1, ConnectTimeout = 100 };

@@ -199,10 +199,18 @@ namespace Tests.Valvorix
             }
         }
 
+        [Fact]
+        public void HexFrameWithAMinusSignIsDropped()
+        {
+            // Length 12 as declared, command field "-001".
+            Assert.Null(DataPacketHex.Parse("!000C-00100\r"));
+        }
+
         [Theory]
         [InlineData(0, 1100, 2999, 3, 139, true, true, true, true)]
         [InlineData(0, 1151, 3000, 4, 141, false, false, false, false)]
         [InlineData(150, 1000, -3000, 0, 0, false, false, true, true)]
+        [InlineData(0, 500, 0, 0, 0, false, true, true, true)]
         public void SelfTestLimits(int accX, int accZ, int gyroX, int accRms, int gyroRms, bool accOffsetOk, bool gyroOffsetOk, bool accRmsOk, bool gyroRmsOk)
         {
             var raw = new[] { accX, 0, accZ, gyroX, 0, 0, accRms, accRms, accRms, gyroRms, gyroRms, gyroRms };

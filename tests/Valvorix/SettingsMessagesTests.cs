@@ -111,6 +111,27 @@ namespace Tests.Valvorix
         }
 
         [Fact]
+        public void ReopenedTransportStillGetsReplies()
+        {
+            using (var standIn = new StandIn())
+            using (var handler = Attach(standIn, "linkpodradio", "serial=12"))
+            {
+                handler.Transport.Close();
+                handler.Transport.Open();
+                Assert.Equal(12, Get(handler, (ushort)CommandEnum.GET_INFO_HW_SW, new ResponseInfoHwAndSw()).SerialNo);
+            }
+        }
+
+        [Fact]
+        public void PayloadAddedToARequestOutlivesTheNextRequest()
+        {
+            var first = new Request(CommandEnum.GET_INFO_HW_SW);
+            first.DataPacketBuilder.AddBytes(new byte[] { 1, 2 });
+            new Request(CommandEnum.GET_INFO_BATTERY);
+            Assert.Equal(new byte[] { 1, 2 }, ((DataPacket)first.DataPacket).Payload);
+        }
+
+        [Fact]
         public void ChargeCycleSetIsSeenInBatteryInfo()
         {
             using (var standIn = new StandIn())

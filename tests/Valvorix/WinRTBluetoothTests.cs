@@ -25,7 +25,7 @@ namespace Tests.Valvorix
         private static StandIn WithPeripherals()
         {
             var standIn = new StandIn();
-            standIn.Attach("adapter", "kind=ble_adapter");
+            standIn.Attach("adapter", "kind=ble_adapter", "address=0016A4F0000A");
             standIn.Attach("peripheral1", "kind=ble_peripheral", "address=C0FFEE000001", "address_type=random", "name=VSP one", "rssi=-45");
             standIn.Attach("peripheral2", "kind=ble_peripheral", "address=00A050000002", "address_type=public", "name=Other", "rssi=-70");
             return standIn;
@@ -97,6 +97,8 @@ namespace Tests.Valvorix
                 Assert.True(host.Connect("01C0FFEE000001").Result);
                 Assert.Equal(1, connected);
                 Assert.Equal("01C0FFEE000001", host.RemoteMacAddress);
+                // The host's own address is the adapter's.
+                Assert.Equal("16A4F0000A", host.MacAddress);
                 var received = new StringBuilder();
                 host.RemoteDeviceTransport.DataReceived += (s, e) => received.Append(Encoding.ASCII.GetString(e.Data));
                 Assert.Equal(6u, host.RemoteDeviceTransport.Write(Encoding.ASCII.GetBytes("hello\n")));

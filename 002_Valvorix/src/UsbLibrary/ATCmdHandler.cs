@@ -150,7 +150,16 @@ namespace Valvorix.UsbLibrary
             {
                 transp.DataReceived += new EventHandler<TransportDataReceivedEventArgs>(Transp_DataReceived);
             }
-            transp.Write(Encoding.ASCII.GetBytes(cmd));
+            try
+            {
+                transp.Write(Encoding.ASCII.GetBytes(cmd));
+            }
+            catch
+            {
+                // A failed write ends the command, so the handler can be used again.
+                CmdCompleted(false);
+                throw;
+            }
             return this;
         }
 

@@ -149,6 +149,12 @@ namespace Valvorix.UsbLibrary
 
         public virtual void Close()
         {
+            if (rxThread != null)
+            {
+                exitRxThread = true;
+                rxThread.Join();
+                rxThread = null;
+            }
             if (_ftdi != null)
             {
                 if (_ftdi.IsOpen)
@@ -156,12 +162,6 @@ namespace Valvorix.UsbLibrary
                     _ftdi.Close();
                 }
                 _ftdi = null;
-            }
-            if (rxThread != null)
-            {
-                exitRxThread = true;
-                rxThread.Join();
-                rxThread = null;
             }
         }
 
@@ -286,7 +286,10 @@ namespace Valvorix.UsbLibrary
 
         public void BGAPISend(BGAPIFrame frame)
         {
-            cmdQueue.Enqueue(new BGAPICmd(frame));
+            lock (cmdQueue)
+            {
+                cmdQueue.Enqueue(new BGAPICmd(frame));
+            }
         }
 
         /// <summary>
@@ -296,7 +299,10 @@ namespace Valvorix.UsbLibrary
         public BGAPIFrame BGAPISendAndWait(BGAPIFrame frame, int timeout_ms)
         {
             BGAPICmd cmd = new BGAPICmd(frame);
-            cmdQueue.Enqueue(cmd);
+            lock (cmdQueue)
+            {
+                cmdQueue.Enqueue(cmd);
+            }
             if (cmd.ResponseEvent.WaitOne(timeout_ms > 0 ? timeout_ms : 1000))
             {
                 return cmd.Response;
@@ -346,7 +352,10 @@ namespace Valvorix.UsbLibrary
         private void RxThreadMethod()
         {
             BGAPIParser parser = new BGAPIParser();
-            cmdQueue.Clear();
+            lock (cmdQueue)
+            {
+                cmdQueue.Clear();
+            }
             while (!exitRxThread)
             {
                 BGAPICmd cmd = null;
@@ -452,6 +461,8 @@ namespace Valvorix.UsbLibrary
             discoveryDone.Reset();
             ThreadPool.QueueUserWorkItem((object obj) =>
             {
+                discoveryInProgress = false;
+                discoveryDone.Set();
             });
 
         }

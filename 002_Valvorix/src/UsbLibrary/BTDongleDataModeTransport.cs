@@ -24,7 +24,7 @@ namespace Valvorix.UsbLibrary
     public BTDongleDataModeTransport(IBTHostDevice dongle)
     {
       this.dongle = dongle;
-      // Subscription is never removed.
+      // Dispose removes the subscription.
       this.dongle.Transport.DataReceived += new EventHandler<TransportDataReceivedEventArgs>(Transport_DataReceived);
     }
 
@@ -37,13 +37,16 @@ namespace Valvorix.UsbLibrary
     }
 
     /// <summary>
-    /// Open, Close and Dispose do nothing; the dongle owns the connection.
+    /// Open and Close do nothing; the dongle owns the connection. Dispose stops the forwarding.
     /// </summary>
     public void Open() { }
 
     public void Close() { }
 
-    public void Dispose() { }
+    public void Dispose()
+    {
+      this.dongle.Transport.DataReceived -= new EventHandler<TransportDataReceivedEventArgs>(Transport_DataReceived);
+    }
 
     public void Flush()
     {

@@ -54,12 +54,13 @@ namespace Valvorix.UsbLibrary
         }
 
         /// <summary>
-        /// Both the finalizer and Dispose run Close. Close does nothing once isOpen is false, so a
-        /// second run is harmless.
+        /// Only Dispose runs Close; the finalizer must not talk to the dongle through managed
+        /// objects.
         /// </summary>
         protected virtual void Dispose(Boolean disposing)
         {
-            Close();
+            if (disposing)
+                Close();
         }
 
         protected virtual void CallDeviceDiscovered(BTDiscoveryEventArgs args)
@@ -77,14 +78,13 @@ namespace Valvorix.UsbLibrary
             if (transportOwner && !transp.IsOpen)
                 transp.Open();
 
-            transp.DataReceived += Transp_DataReceived;
-
-            // If Reset throws, isOpen stays false. The order sets CMD mode before the queries that
-            // depend on it.
+            // If Reset throws, isOpen stays false and the handler is not yet subscribed. The order
+            // sets CMD mode before the queries that depend on it.
             Reset();
             SetFlashConfiguration(false);
             dongleMacAddr = GetMacAddress();
 
+            transp.DataReceived += Transp_DataReceived;
             isOpen = true;
             return Task.CompletedTask;
         }
@@ -228,6 +228,7 @@ namespace Valvorix.UsbLibrary
 
             currMode = Mode.DATA_BLE;
             connectedToAddr = macAddress;
+            Connected?.Invoke(this, EventArgs.Empty);
             return true;
         }
 
@@ -559,7 +560,7 @@ namespace Valvorix.UsbLibrary
             Boolean gotOK = false;
 
             // The value is taken from the first non-empty line after a line containing OK. A value
-            // of "0" means no write is needed.
+            // that already matches enabled means no write is needed.
             new ATCmdHandler(transp).SetResponseHandler(
                 (line) =>
                 {
@@ -572,7 +573,7 @@ namespace Valvorix.UsbLibrary
                         }
                         else
                         {
-                            if (line == "0")
+                            if (line == (enabled ? "1" : "0"))
                                 update = false;
                             return true;
                         }
@@ -582,9 +583,9 @@ namespace Valvorix.UsbLibrary
                 , "\r\n").ExecCmd("ATSFC?").WaitFor(500).Result();
 
 
-            // The write is sent only when the value is not "0". So this returns false both when
-            // the setting is already 0 and when the write is not acknowledged.
-            return update && new ATCmdHandler(transp).SetResponseHandler(ValvorixDongleShared.ResponseIsOK, "\r\n").ExecCmd("ATSFC=0").WaitFor(500).Result();
+            // The write is sent only when the value differs. So this returns false both when the
+            // setting already matches and when the write is not acknowledged.
+            return update && new ATCmdHandler(transp).SetResponseHandler(ValvorixDongleShared.ResponseIsOK, "\r\n").ExecCmd("ATSFC=" + (enabled ? "1" : "0")).WaitFor(500).Result();
         }
 
         public void PurgeRX()

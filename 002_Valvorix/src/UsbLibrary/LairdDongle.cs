@@ -105,6 +105,7 @@ namespace Valvorix.UsbLibrary
                 public void Dispose()
                 {
                         Dispose(true);
+                        GC.SuppressFinalize(this);
                 }
 
                 /// <summary>
@@ -280,8 +281,11 @@ namespace Valvorix.UsbLibrary
                 {
                         if (IsConnected)
                         {
-                                // The serial break brings the dongle out of data mode, and Reset
-                                // sets CMD before the event fires.
+                                // Unsubscribed first, so a remote disconnect notice during the
+                                // break is not handled a second time. The serial break brings the
+                                // dongle out of data mode, and Reset sets CMD before the event
+                                // fires.
+                                transp.DataReceived -= Transp_DataReceived;
                                 Reset();
                                 HandleDisconnect();
                         }

@@ -59,9 +59,9 @@ namespace Valvorix.UsbLibrary {
 
         public override int GetHashCode()
         {
-            // The serial is padded to six digits. Article "A1" with serial 42 hashes the string
-            // "A1000042".
-            return string.Format("{0}{1:D6}", Article, SerialNo).GetHashCode();
+            // Only the article is hashed: a zero serial equals any serial, so equal objects can
+            // differ in their serials.
+            return string.Format("{0}", Article).GetHashCode();
         }
 
         public override string ToString()

@@ -157,8 +157,8 @@ namespace Valvorix.UsbLibrary
 
         /// <summary>
         /// Matches "DISCONNECT" across chunk boundaries. The caller keeps disconnectStrIdx between
-        /// calls so a string split over two reads is still found. A mismatch restarts at index 0,
-        /// so a byte that itself starts the string is not counted again.
+        /// calls so a string split over two reads is still found. A mismatch restarts the match,
+        /// at index 1 when the mismatching byte itself starts the string.
         /// </summary>
         public static bool CheckDisconnectString(ref int disconnectStrIdx, byte[] data)
         {
@@ -172,7 +172,7 @@ namespace Valvorix.UsbLibrary
             {
                 if (ch != DisconnectStr[disconnectStrIdx++])
                 {
-                    disconnectStrIdx = 0;
+                    disconnectStrIdx = ch == DisconnectStr[0] ? 1 : 0;
                 }
                 else if(disconnectStrIdx == DisconnectStr.Length)
                 {

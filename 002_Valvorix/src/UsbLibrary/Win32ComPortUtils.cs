@@ -341,7 +341,7 @@ namespace Valvorix.UsbLibrary
                 // DIGCF_PRESENT limits the set to devices attached now, so ports that are not
                 // plugged in are not listed.
                 IntPtr hDeviceInfoSet = SetupDiGetClassDevs(ref guids[i], 0, 0, DiGetClassFlags.DIGCF_PRESENT);
-                if (hDeviceInfoSet == IntPtr.Zero)
+                if (hDeviceInfoSet == Win32Usb.INVALID_HANDLE_VALUE)
                 {
                     throw new Exception("Failed to get device information set for the COM ports");
                 }

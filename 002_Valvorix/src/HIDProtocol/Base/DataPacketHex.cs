@@ -86,7 +86,7 @@ namespace Valvorix.HIDProtocol.Base
 				if (checksum != checkcalc)
 					return false;
 			}
-			catch (FormatException)
+			catch (Exception e) when (e is FormatException || e is ArgumentException)
 			{
 				return false;
 			}

@@ -9,11 +9,10 @@ namespace Valvorix.HIDProtocol.Base
     public class Request : IRequest
     {
         /// <summary>
-        /// By default every request shares this single builder, so building two requests at the
-        /// same time can mix their payloads.
+        /// By default every request has a builder of its own, so building two requests at the
+        /// same time cannot mix their payloads.
         /// </summary>
-        private static readonly DataPacketBuilder defaultDataPacketBuilder = new DataPacketBuilder();
-        private DataPacketBuilder _dataPacketBuilder = defaultDataPacketBuilder;
+        private DataPacketBuilder _dataPacketBuilder = new DataPacketBuilder();
 
         protected ushort _command;
 
@@ -44,8 +43,6 @@ namespace Valvorix.HIDProtocol.Base
         {
             _command = (ushort) command;
             _data = new byte[0];
-            // Resetting here clears the shared builder, which discards bytes added for any other
-            // request not yet built.
             _dataPacketBuilder.Reset();
         }
 

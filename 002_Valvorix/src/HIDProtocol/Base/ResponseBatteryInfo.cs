@@ -47,10 +47,10 @@ namespace Valvorix.HIDProtocol.Base
                 //  We need 2   bytes for the flags field
                 //              2   bytes for each flag set
                 //  Actively ignore extra bytes
-                var requestedSize = 1;
+                var requestedSize = 2;
                 for (var i = 0; i < 16; i++)
-                    if ((flagValue & (1 << i)) == 1)
-                        requestedSize += 1;
+                    if ((flagValue & (1 << i)) != 0)
+                        requestedSize += 2;
 
                 if (packet.Payload.Length < requestedSize)
                 {

@@ -58,9 +58,9 @@ namespace Valvorix.HIDProtocol.GykoPro
         public bool GyroSelfTestOk { get { return (Flags & SensorTestResultFlags.SENSORTEST_RESULT_GYRO_SELFTEST_OK) != 0; } }
         /// <summary>
         /// Z subtracts 1 to remove gravity on a level sensor. A raw 1050 gives 1.05, and 0.05 &lt;
-        /// 0.15 passes.
+        /// 0.15 passes; a raw 500 is 0.5 away from 1 g and fails.
         /// </summary>
-        public bool AccelerationOffsetOk { get { return Math.Abs(AccelerationOffsetX) < OFFSET_ACC_LIMIT && Math.Abs(AccelerationOffsetY) < OFFSET_ACC_LIMIT && (Math.Abs(AccelerationOffsetZ)-1) < OFFSET_ACC_LIMIT; } }
+        public bool AccelerationOffsetOk { get { return Math.Abs(AccelerationOffsetX) < OFFSET_ACC_LIMIT && Math.Abs(AccelerationOffsetY) < OFFSET_ACC_LIMIT && Math.Abs(Math.Abs(AccelerationOffsetZ)-1) < OFFSET_ACC_LIMIT; } }
         /// <summary>
         /// All comparisons are strict, so a value equal to its limit fails.
         /// </summary>

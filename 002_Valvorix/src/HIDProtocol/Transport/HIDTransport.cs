@@ -75,9 +75,12 @@ namespace Valvorix.HIDProtocol.Transport
         /// </summary>
         public HIDTransport(HIDDeviceInfo devInfo)
         {
-            // If the open fails and returns null, CtorInit throws on the null device.
             this._hidDevice = SpecifiedDevice.OpenSpecifiedDevice(devInfo.DevicePath);
             this._devInfo = devInfo;
+            if (this._hidDevice == null)
+            {
+                throw new HIDProtocolException("Device " + devInfo.ToString() + " not found");
+            }
             CtorInit();
         }
 
@@ -155,13 +158,14 @@ namespace Valvorix.HIDProtocol.Transport
                 throw new HIDProtocolException("Device already open");
             }
 
-            // Handlers from CtorInit are not attached to this newly opened instance.
             this._hidDevice = SpecifiedDevice.OpenSpecifiedDevice(this._devInfo.DevicePath);
 
             if (this._hidDevice == null)
             {
                 throw new HIDProtocolException("Device " + this._devInfo?.ToString() + " not found");
             }
+            // The newly opened instance needs the handlers of CtorInit too.
+            CtorInit();
 
         }
 

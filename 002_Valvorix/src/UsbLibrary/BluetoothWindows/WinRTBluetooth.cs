@@ -32,10 +32,10 @@ namespace Valvorix.UsbLibrary.BluetoothWindows
             => device is not null;
 
         /// <summary>
-        /// The address is formatted as hex without leading zeros. This throws when not connected.
+        /// The local adapter's address, formatted as hex without leading zeros.
         /// </summary>
         public string MacAddress
-            => $"{device!.BluetoothAddress:X}";
+            => $"{BluetoothAdapter.GetDefaultAsync().GetAwaiter().GetResult().BluetoothAddress:X}";
 
         public string RemoteMacAddress
             => IsConnected ? _remoteBtAddress : string.Empty;
@@ -129,7 +129,7 @@ namespace Valvorix.UsbLibrary.BluetoothWindows
             if (device is null)
                 return;
 
-            if (device.ConnectionStatus == BluetoothConnectionStatus.Disconnected)
+            if (sender.ConnectionStatus == BluetoothConnectionStatus.Disconnected)
             {
                 await Disconnect();
                 Disconnected?.Invoke(this, EventArgs.Empty);

@@ -19,7 +19,7 @@ namespace Valvorix.UsbLibrary.BluetoothWindows
         {
             try
             {
-                var btDevice = await BluetoothLEDevice.FromBluetoothAddressAsync(Convert.ToUInt64("F1C887C5831B", 16));
+                using var btDevice = await BluetoothLEDevice.FromBluetoothAddressAsync(Convert.ToUInt64("F1C887C5831B", 16));
 
                 if (btDevice != null)
                 {
@@ -33,7 +33,7 @@ namespace Valvorix.UsbLibrary.BluetoothWindows
 
                         foreach (var service in services)
                         {
-
+                            service.Dispose();
                         }
                     }
                 }

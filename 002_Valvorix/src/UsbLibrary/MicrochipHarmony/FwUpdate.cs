@@ -9,8 +9,8 @@ using IntelHexFormatReader;
 namespace Valvorix.UsbLibrary.MicrochipHarmony
 {
     /// <summary>
-    /// Runs erase, program and verify in that order; the hex file stays open for the object's
-    /// lifetime and is read twice, once to program and once to compute the CRC.
+    /// Runs erase, program and verify in that order; the hex file stays open until Update ends
+    /// and is read twice, once to program and once to compute the CRC.
     /// </summary>
     public abstract class FwUpdate
     {
@@ -82,8 +82,9 @@ namespace Valvorix.UsbLibrary.MicrochipHarmony
             int txPackets = 0;
             int rxPackets = 0;
             long timeoutTime = 0;
-            // Runs on the handler's receive path; an invalid reply throws there, not inside this
-            // method.
+            Exception deviceError = null;
+            // Runs on the handler's receive path; an invalid reply ends the wait and stops the
+            // sending, and the error is thrown by this method.
             EventHandler<DataPacketReceivedEventArgs> handlerDataPacketReceived = (object s, DataPacketReceivedEventArgs args) =>
             {
                 if (args.Packet is MCBLDataPacket)
@@ -91,7 +92,9 @@ namespace Valvorix.UsbLibrary.MicrochipHarmony
                     ResponseNoData resp = new ResponseNoData(args.Packet as MCBLDataPacket);
                     if (!resp.IsValid)
                     {
-                        throw new Exception("Device returned error while writing data to flash");
+                        deviceError = new Exception("Device returned error while writing data to flash");
+                        timeoutTime = 0;
+                        return;
                     }
                     rxPackets++;
                     // 10000 ticks per ms, so this is 10 s after the last reply.
@@ -110,7 +113,7 @@ namespace Valvorix.UsbLibrary.MicrochipHarmony
                 long streamLength = stream.Length;
                 string line;
 
-                while ((line = reader.ReadLine()) != null)
+                while (deviceError == null && (line = reader.ReadLine()) != null)
                 {
                     ctk.ThrowIfCancellationRequested();
 
@@ -145,6 +148,10 @@ namespace Valvorix.UsbLibrary.MicrochipHarmony
             if (!read.IsCompleted)
             {
                 read.Wait();
+            }
+            if (deviceError != null)
+            {
+                throw deviceError;
             }
         }
 
@@ -233,16 +240,23 @@ namespace Valvorix.UsbLibrary.MicrochipHarmony
         /// </summary>
         public void Update()
         {
-            ctk.ThrowIfCancellationRequested();
-            SetProgress(0, 50);
-            DoErase();
-            ctk.ThrowIfCancellationRequested();
-            SetProgress(1, 0);
-            DoProgram();
-            ctk.ThrowIfCancellationRequested();
-            SetProgress(2, 0);
-            DoVerify();
-            SetProgress(3, 100);
+            try
+            {
+                ctk.ThrowIfCancellationRequested();
+                SetProgress(0, 50);
+                DoErase();
+                ctk.ThrowIfCancellationRequested();
+                SetProgress(1, 0);
+                DoProgram();
+                ctk.ThrowIfCancellationRequested();
+                SetProgress(2, 0);
+                DoVerify();
+                SetProgress(3, 100);
+            }
+            finally
+            {
+                reader.Dispose();
+            }
         }
     }
 }
