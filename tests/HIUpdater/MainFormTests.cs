@@ -83,7 +83,10 @@ namespace Tests.HIUpdater
                 MainForm form = Open();
                 WaitForDevice(form, "HILINK", 20000);
                 Assert.Equal("boot", standIn.Read("hilink")["mode"]);
-                Assert.StartsWith("The device has already installed the latest", Ui.Text(form, "lbUpdateStatus"));
+                // The removal and the arrival of the re-enumerated device each rescan, so the
+                // view may pass through the disconnected view before it settles.
+                Ui.WaitFor(() => form.Controls.Find("lbUpdateStatus", true) is Control[] found && found.Length > 0
+                    && found[0].Text.StartsWith("The device has already installed the latest"), 5000, "up-to-date view");
                 Assert.Null(Ui.Text(form, "btnUpdate"));
                 Close(form);
             }
