@@ -558,6 +558,7 @@ namespace Valvorix.UsbLibrary
         {
             Boolean update = true;
             Boolean gotOK = false;
+            String value = enabled ? "1" : "0";
 
             // The value is taken from the first non-empty line after a line containing OK. A value
             // that already matches enabled means no write is needed.
@@ -573,7 +574,7 @@ namespace Valvorix.UsbLibrary
                         }
                         else
                         {
-                            if (line == (enabled ? "1" : "0"))
+                            if (line == value)
                                 update = false;
                             return true;
                         }
@@ -585,7 +586,7 @@ namespace Valvorix.UsbLibrary
 
             // The write is sent only when the value differs. So this returns false both when the
             // setting already matches and when the write is not acknowledged.
-            return update && new ATCmdHandler(transp).SetResponseHandler(ValvorixDongleShared.ResponseIsOK, "\r\n").ExecCmd("ATSFC=" + (enabled ? "1" : "0")).WaitFor(500).Result();
+            return update && new ATCmdHandler(transp).SetResponseHandler(ValvorixDongleShared.ResponseIsOK, "\r\n").ExecCmd("ATSFC=" + value).WaitFor(500).Result();
         }
 
         public void PurgeRX()

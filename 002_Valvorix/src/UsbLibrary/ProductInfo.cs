@@ -61,7 +61,7 @@ namespace Valvorix.UsbLibrary {
         {
             // Only the article is hashed: a zero serial equals any serial, so equal objects can
             // differ in their serials.
-            return string.Format("{0}", Article).GetHashCode();
+            return (Article ?? string.Empty).GetHashCode();
         }
 
         public override string ToString()

@@ -75,13 +75,9 @@ namespace Valvorix.HIDProtocol.Transport
         /// </summary>
         public HIDTransport(HIDDeviceInfo devInfo)
         {
-            this._hidDevice = SpecifiedDevice.OpenSpecifiedDevice(devInfo.DevicePath);
+            // Open opens the device, throws when it is not found, and attaches the handlers.
             this._devInfo = devInfo;
-            if (this._hidDevice == null)
-            {
-                throw new HIDProtocolException("Device " + devInfo.ToString() + " not found");
-            }
-            CtorInit();
+            Open();
         }
 
         /// <summary>
