@@ -78,11 +78,20 @@ namespace Valvorix.UsbLibrary
             if (transportOwner && !transp.IsOpen)
                 transp.Open();
 
-            // If Reset throws, isOpen stays false and the handler is not yet subscribed. The order
-            // sets CMD mode before the queries that depend on it.
-            Reset();
-            SetFlashConfiguration(false);
-            dongleMacAddr = GetMacAddress();
+            // If Reset throws, isOpen stays false, the handler is not yet subscribed and an owned
+            // transport is closed again. The order sets CMD mode before the queries that depend on it.
+            try
+            {
+                Reset();
+                SetFlashConfiguration(false);
+                dongleMacAddr = GetMacAddress();
+            }
+            catch
+            {
+                if (transportOwner && transp.IsOpen)
+                    transp.Close();
+                throw;
+            }
 
             transp.DataReceived += Transp_DataReceived;
             isOpen = true;

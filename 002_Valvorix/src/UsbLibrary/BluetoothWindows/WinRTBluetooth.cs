@@ -140,10 +140,10 @@ namespace Valvorix.UsbLibrary.BluetoothWindows
         {
             if (device is not null)
             {
-                // The transport is closed and disposed before the device it was built on is
-                // disposed.
-                deviceTransport!.Close();
-                deviceTransport.Dispose();
+                // The transport, if one was built, is closed and disposed before the device it was
+                // built on is disposed.
+                deviceTransport?.Close();
+                deviceTransport?.Dispose();
                 device.Dispose();
 
                 deviceTransport = null;
