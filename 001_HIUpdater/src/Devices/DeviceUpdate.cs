@@ -119,13 +119,13 @@ namespace HIUpdater.Devices
         /// </summary>
         public virtual FirmwareVersionState GetFirmwareVersionState()
         {
-            Version installedVersion = FirmwareVersion;
+            Version bundledVersion = FirmwareVersion;
 
-            if (_device.DeviceInfo.InstalledAppVersion < installedVersion)
+            if (_device.DeviceInfo.InstalledAppVersion < bundledVersion)
             {
                 return FirmwareVersionState.CAN_UPGRADE;
             }
-            else if (_device.DeviceInfo.InstalledAppVersion > installedVersion)
+            else if (_device.DeviceInfo.InstalledAppVersion > bundledVersion)
             {
                 return FirmwareVersionState.DOWNGRADE;
             }
@@ -153,11 +153,11 @@ namespace HIUpdater.Devices
                     long elapsed =  Stopwatch.GetTimestamp() - start;
                     // Reports elapsed time as a share of the timeout so progress moves while
                     // waiting.
-                    DoProgressChanged((int)((((double)elapsed)/ (double)(timeout.Ticks)) * 100d));
+                    DoProgressChanged((int)((double)elapsed / timeout.Ticks * 100d));
                     T dev = enumerateDevices().Where(d => matchDevice(d)).FirstOrDefault();
                     if(dev != null)
                     {
-                        Trace.WriteLine($"Device found after {elapsed / (long)TimeSpan.TicksPerSecond}s");
+                        Trace.WriteLine($"Device found after {elapsed / TimeSpan.TicksPerSecond}s");
                         return dev;
                     }
                     Task.Delay(500).Wait();

@@ -154,7 +154,7 @@ namespace HIUpdater.Devices
                     // before the next is sent.
                     byte[] buffer = new byte[128];
                     int readLen = 0;
-                    while ((readLen = fileStream.Read(buffer, 0, 128)) > 0)
+                    while ((readLen = fileStream.Read(buffer, 0, buffer.Length)) > 0)
                     {
                         // Cancellation is checked before each chunk and again before the confirm,
                         // so a cancelled run never sends the confirm command.
@@ -166,7 +166,7 @@ namespace HIUpdater.Devices
                             throw new Exception("Sending firmware data failed");
                         }
                         // For example, 3840 of 12800 bytes sent reports 30.
-                        DoProgressChanged((int)((float)fileStream.Position / (float)fileStream.Length * 100f));
+                        DoProgressChanged((int)((float)fileStream.Position / fileStream.Length * 100f));
                         // The device may report FWUPDATE_DATA_SUCCESS before the file is exhausted, and the
                         // remaining bytes are then not sent.
                         if (dsRes.Status == FwUpdateSendDataStatusEnum.FWUPDATE_DATA_SUCCESS)
