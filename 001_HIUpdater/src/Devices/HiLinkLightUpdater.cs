@@ -24,7 +24,7 @@ namespace HIUpdater.Devices
                 ? HILINK_LIGHT_FW_FILE : HISENS_LIGHT_FW_FILE;
         }
 
-        public HiLinkLightUpdater(IDevice device, string baseDirectoryString) : base(device, baseDirectoryString)
+        public HiLinkLightUpdater(IDevice device, string baseDirectoryPath) : base(device, baseDirectoryPath)
         {
         }
 
@@ -69,9 +69,10 @@ namespace HIUpdater.Devices
         {
             // Chosen by the type of the device being updated. While waiting, _device is still the
             // instance that was programmed.
-            var appPidVid = _device.DeviceInfo.DeviceType == SupportedDeviceTypes.HILINK_LIGHT
-                ? new Tuple<short, short>(0x16D0, 0x125F) : new Tuple<short, short>(0x16D0, 0x12F5);
-            return devInfo.VID == appPidVid.Item1 && devInfo.PID == appPidVid.Item2;
+            var appVidPid = _device.DeviceInfo.DeviceType == SupportedDeviceTypes.HILINK_LIGHT
+                ? new Tuple<short, short>(Valvorix.HIDProtocol.HiLinkLight.USBIDs.APP_VID, Valvorix.HIDProtocol.HiLinkLight.USBIDs.APP_PID)
+                : new Tuple<short, short>(Valvorix.HIDProtocol.HiSensLight.USBIDs.APP_VID, Valvorix.HIDProtocol.HiSensLight.USBIDs.APP_PID);
+            return devInfo.VID == appVidPid.Item1 && devInfo.PID == appVidPid.Item2;
         }
 
         private void Prog_ProgressUpdated(object sender, int e)

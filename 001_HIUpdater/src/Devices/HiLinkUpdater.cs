@@ -25,7 +25,7 @@ namespace HIUpdater.Devices
         const string HISENS_FIRMWARE_FILE = "fw_hisens.hex";
         const string HISENS_BT_SCRIPT_FILE = "$autorun$.hisens.uwc";
         const int WAIT_TIME_AFTER_APP_STARTUP_SECS = 5;
-        const ushort HILINK_GET_BLUETOOTH_SETTINGS = 0x200A;
+        const ushort HILINK_GET_BLUETOOTH_SETTINGS = (ushort)Valvorix.HIDProtocol.HiLink.CommandEnum.GET_BLUETOOTH_SETTINGS;
 
         public HiLinkUpdater(IDevice device, string baseDirectoryPath) : base(device, baseDirectoryPath)
         {
@@ -188,9 +188,10 @@ namespace HIUpdater.Devices
         {
             // These are the IDs the restarted device is awaited under, chosen by the type of the
             // device being updated.
-            var appPidVid = _device.DeviceInfo.DeviceType == SupportedDeviceTypes.HILINK 
-                ? new Tuple<short, short>(0x16D0, 0x100C) : new Tuple<short, short>(0x16D0, 0x115A);
-            return devInfo.VID == appPidVid.Item1 && devInfo.PID == appPidVid.Item2;
+            var appVidPid = _device.DeviceInfo.DeviceType == SupportedDeviceTypes.HILINK 
+                ? new Tuple<short, short>(USBIDs.APP_VID, USBIDs.APP_PID)
+                : new Tuple<short, short>(Valvorix.HIDProtocol.HiSens.USBIDs.APP_VID, Valvorix.HIDProtocol.HiSens.USBIDs.APP_PID);
+            return devInfo.VID == appVidPid.Item1 && devInfo.PID == appVidPid.Item2;
         }
 
         private Task DoUpdateScript(RequestResponseHandler handler, bool forceFullUpdate, CancellationToken token)

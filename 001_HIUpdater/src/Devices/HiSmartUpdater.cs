@@ -18,8 +18,8 @@ namespace HIUpdater.Devices
     public class HiSmartUpdater : DeviceUpdate
     {
         private const string FW_NRFUTIL_FILENAME = "NrfUtil_HISmartApp.zip";
-        private const int HISMART_APP_VID = 0x16D0;
-        private const int HISMART_APP_PID = 0x0F00;
+        private const int HISMART_APP_VID = Valvorix.HIDProtocol.HiSmart.USBIDs.APP_VID;
+        private const int HISMART_APP_PID = Valvorix.HIDProtocol.HiSmart.USBIDs.APP_PID;
 
         /// <summary>
         /// Initialize a new instance of this class.
