@@ -149,8 +149,8 @@ namespace HIUpdater.Devices
         {
             // Identity is the HID device path, so any IUsbHidDevice on the same path is equal,
             // whatever its class. A null or non-HID device gives false.
-            var devHidDeviceType = other as IUsbHidDevice;
-            return devHidDeviceType != null && this.HidDevInfo.DevicePath == devHidDeviceType.HidDevInfo?.DevicePath;
+            var otherHidDevice = other as IUsbHidDevice;
+            return otherHidDevice != null && this.HidDevInfo.DevicePath == otherHidDevice.HidDevInfo?.DevicePath;
         }
 
         public override bool Equals(object obj)

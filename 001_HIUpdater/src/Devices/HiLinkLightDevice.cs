@@ -148,10 +148,10 @@ namespace HIUpdater.Devices
         /// </summary>
         public bool Equals(IDevice other)
         {
-            var devHidDeviceType = other as IUsbHidDevice;
+            var otherHidDevice = other as IUsbHidDevice;
             // Identity is the HID device path, so any IUsbHidDevice on the same path is equal,
             // whatever its class. A null or non-HID device gives false.
-            return devHidDeviceType != null && this.HidDevInfo.DevicePath == devHidDeviceType.HidDevInfo?.DevicePath;
+            return otherHidDevice != null && this.HidDevInfo.DevicePath == otherHidDevice.HidDevInfo?.DevicePath;
         }
 
         public override bool Equals(object obj)

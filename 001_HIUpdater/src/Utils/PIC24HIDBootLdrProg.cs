@@ -83,22 +83,22 @@ namespace HIUpdater.Utils
 
             while (!reader.EndOfStream)
             {
-                var tmp = reader.ReadLine();
+                var line = reader.ReadLine();
 
 
                 switch (lineNo)
                 {
                     case 0:
-                        Version.TryParse(tmp, out info.AppVersion);
+                        Version.TryParse(line, out info.AppVersion);
                         break;
                     case 1:
-                        uint.TryParse(tmp, out info.RadioChannel);
+                        uint.TryParse(line, out info.RadioChannel);
                         break;
                     case 2:
-                        uint.TryParse(tmp, out info.SerialNo);
+                        uint.TryParse(line, out info.SerialNo);
                         break;
                     case 3:
-                        uint.TryParse(tmp, out info.PCBCode);
+                        uint.TryParse(line, out info.PCBCode);
                         break;
                     default:
                         reader.ReadToEnd();
@@ -146,8 +146,8 @@ namespace HIUpdater.Utils
 
         private Task<DeviceInfo> ExecProg(Modes mode, string hexfile = "", CancellationToken? token = null)
         {
-            TaskCompletionSource<PIC24HIDBootLdrProg.DeviceInfo> tcs = new TaskCompletionSource<PIC24HIDBootLdrProg.DeviceInfo>();
-            DeviceInfo DevInfo = new DeviceInfo();
+            TaskCompletionSource<DeviceInfo> tcs = new TaskCompletionSource<DeviceInfo>();
+            DeviceInfo devInfo = new DeviceInfo();
 
 
             // The tool always expects a file argument, so an empty path is replaced by a
@@ -190,31 +190,31 @@ namespace HIUpdater.Utils
                     }
                     else if (reply[0] == "BootVersion")
                     {
-                        // DevInfo is a struct captured by the closure, so these writes reach the
+                        // devInfo is a struct captured by the closure, so these writes reach the
                         // copy that is later passed to SetResult.
-                        Version.TryParse(reply[1], out DevInfo.BootVersion);
+                        Version.TryParse(reply[1], out devInfo.BootVersion);
                     }
                     else if (reply[0] == "AppVersion")
                     {
-                        Version.TryParse(reply[1], out DevInfo.AppVersion);
+                        Version.TryParse(reply[1], out devInfo.AppVersion);
                     }
                     else if (reply[0] == "SerialNo")
                     {
-                        uint.TryParse(reply[1], out DevInfo.SerialNo);
+                        uint.TryParse(reply[1], out devInfo.SerialNo);
                     }
                     else if (reply[0] == "RadChannel")
                     {
-                        uint.TryParse(reply[1], out DevInfo.RadioChannel);
+                        uint.TryParse(reply[1], out devInfo.RadioChannel);
                     }
                     else if (reply[0] == "PCBCode")
                     {
-                        uint.TryParse(reply[1], out DevInfo.PCBCode);
+                        uint.TryParse(reply[1], out devInfo.PCBCode);
                     }
                 };
 
 
                 // Exit is reported only because EnableRaisingEvents is set; WaitForExit lets the
-                // output lines still being delivered reach DevInfo first, and the process is
+                // output lines still being delivered reach devInfo first, and the process is
                 // disposed here once its result has been taken.
                 process.Exited += (object sender, EventArgs args) =>
                 {
@@ -222,7 +222,7 @@ namespace HIUpdater.Utils
                     {
                         process.WaitForExit();
                         ThrowOnExitCodeError(process.ExitCode);
-                        tcs.SetResult(DevInfo);
+                        tcs.SetResult(devInfo);
                     }
                     catch (Exception e)
                     {

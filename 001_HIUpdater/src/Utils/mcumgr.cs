@@ -24,7 +24,7 @@ namespace HIUpdater.Utils
             _connString = connString;
         }
 
-        private Process Execute(string arguments)
+        private Process CreateProcess(string arguments)
         {
             // The connection string is quoted because it may contain spaces; the extra arguments
             // are appended unchanged, so callers must quote their own paths.
@@ -48,7 +48,7 @@ namespace HIUpdater.Utils
         public ImageUploadResult ImageUploadAsync(string imagePath,CancellationToken ctk)
         {
             // The returned stream is the tool's live output; reading it is left to the caller.
-            var process = Execute($" image upload \"{imagePath}\"");
+            var process = CreateProcess($" image upload \"{imagePath}\"");
          
             Trace.WriteLine("Starting image upload: " + process.StartInfo.FileName + " " + process.StartInfo.Arguments);
 
@@ -76,7 +76,7 @@ namespace HIUpdater.Utils
 
         public Task<int> ResetAsync(CancellationToken ctk)
         {
-            var process = Execute("reset");
+            var process = CreateProcess("reset");
 
             Trace.WriteLine("Device reset: " + process.StartInfo.FileName + " " + process.StartInfo.Arguments);
 

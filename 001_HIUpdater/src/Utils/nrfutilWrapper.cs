@@ -28,12 +28,12 @@ namespace HIUpdater.Utils
                 CreateNoWindow = true
             };
 
-            var Proc = new Process()
+            var process = new Process()
             {
                 StartInfo = psi,
             };
 
-            return Proc;
+            return process;
         }
 
 
