@@ -70,7 +70,7 @@ namespace HIUpdater
             this.Controls.Add(this.btnUpdate);
             this.Controls.Add(this.lbUpdateStatus);
             this.Controls.Add(this.pbUpdate);
-            this.Name = "CtrlFwUpdHiLink";
+            this.Name = "ControlFwUpdate";
             this.Size = new System.Drawing.Size(546, 191);
             this.ResumeLayout(false);
             this.PerformLayout();

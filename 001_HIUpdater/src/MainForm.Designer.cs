@@ -23,7 +23,7 @@ namespace HIUpdater
             this.lbSupportedDevs = new System.Windows.Forms.Label();
             this.panelContent = new System.Windows.Forms.Panel();
             this.panelLogo = new System.Windows.Forms.Panel();
-            this.label1 = new System.Windows.Forms.Label();
+            this.lbSeparator = new System.Windows.Forms.Label();
             this.lbBottom2 = new System.Windows.Forms.Label();
             this.panelContent.SuspendLayout();
             this.SuspendLayout();
@@ -79,15 +79,15 @@ namespace HIUpdater
             this.panelLogo.Size = new System.Drawing.Size(212, 71);
             this.panelLogo.TabIndex = 7;
             // 
-            // label1
+            // lbSeparator
             // 
-            this.label1.Anchor = ((System.Windows.Forms.AnchorStyles)(((System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Left) 
+            this.lbSeparator.Anchor = ((System.Windows.Forms.AnchorStyles)(((System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Left) 
             | System.Windows.Forms.AnchorStyles.Right)));
-            this.label1.BorderStyle = System.Windows.Forms.BorderStyle.Fixed3D;
-            this.label1.Location = new System.Drawing.Point(12, 185);
-            this.label1.Name = "label1";
-            this.label1.Size = new System.Drawing.Size(552, 2);
-            this.label1.TabIndex = 8;
+            this.lbSeparator.BorderStyle = System.Windows.Forms.BorderStyle.Fixed3D;
+            this.lbSeparator.Location = new System.Drawing.Point(12, 185);
+            this.lbSeparator.Name = "lbSeparator";
+            this.lbSeparator.Size = new System.Drawing.Size(552, 2);
+            this.lbSeparator.TabIndex = 8;
             // 
             // lbBottom2
             // 
@@ -105,7 +105,7 @@ namespace HIUpdater
             this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
             this.ClientSize = new System.Drawing.Size(576, 261);
             this.Controls.Add(this.lbBottom2);
-            this.Controls.Add(this.label1);
+            this.Controls.Add(this.lbSeparator);
             this.Controls.Add(this.panelLogo);
             this.Controls.Add(this.lbSupportedDevs);
             this.Controls.Add(this.lbBottom1);
@@ -131,7 +131,7 @@ namespace HIUpdater
         private System.Windows.Forms.Label lbSupportedDevs;
         private System.Windows.Forms.Panel panelContent;
         private System.Windows.Forms.Panel panelLogo;
-        private System.Windows.Forms.Label label1;
+        private System.Windows.Forms.Label lbSeparator;
         private System.Windows.Forms.Label lbBottom2;
     }
 }

@@ -3,11 +3,11 @@ using Valvorix.UsbLibrary;
 
 namespace HIUpdater.Devices
 {
-            /// <summary>
-            /// Claims both HiLinkLight and HiSensLight IDs, in bootloader or application mode, and
-            /// builds a HiLinkLightDevice for each.
-            /// </summary>
-            public class HiLinkLightDeviceFactory : IUsbHidDeviceFactory
+    /// <summary>
+    /// Claims both HiLinkLight and HiSensLight IDs, in bootloader or application mode, and
+    /// builds a HiLinkLightDevice for each.
+    /// </summary>
+    public class HiLinkLightDeviceFactory : IUsbHidDeviceFactory
     {
         /// <summary>
         /// Path handed to every device it creates, for use by its firmware updater.
