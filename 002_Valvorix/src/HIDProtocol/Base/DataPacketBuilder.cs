@@ -56,10 +56,10 @@ namespace Valvorix.HIDProtocol.Base
         /// </summary>
         public virtual IDataPacket ToDataPacket(DataPacketType type, ushort command)
         {
-            if (_payload.Count + 5 > DataPacket.MAX_PACKET_SIZE)
+            if (_payload.Count + DataPacket.MIN_PACKET_SIZE > DataPacket.MAX_PACKET_SIZE)
                 throw new DataPacketException("Can't fit all payload data into frame");
 
-            var data = new byte[_payload.Count + 5];
+            var data = new byte[_payload.Count + DataPacket.MIN_PACKET_SIZE];
             data[0] = (type == DataPacketType.REQUEST) ? (byte)36 : (byte)33;
             data[1] = (byte)(DataPacket.MIN_PACKET_SIZE + _payload.Count);
             data[2] = (byte)(command & 0xFF);

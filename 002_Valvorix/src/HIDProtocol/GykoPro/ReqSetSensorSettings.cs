@@ -109,7 +109,7 @@ namespace Valvorix.HIDProtocol.GykoPro
         protected override IDataPacket BuildDataPacket()
         {
             DataPacketBuilder.Reset();
-            DataPacketBuilder.AddInt32((int)(uint)flags);
+            DataPacketBuilder.AddInt32((int)flags);
             // Unflagged fields are sent as zero, so backing values that were never set do not
             // reach the device.
             DataPacketBuilder.AddInt16((flags & GetSetSensorSettingsFlagsEnum.SAMPLING_FREQUENCY) == 0 ? (short)0 : (short)_samplingFrequency);

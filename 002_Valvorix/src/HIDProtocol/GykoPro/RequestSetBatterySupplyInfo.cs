@@ -48,7 +48,7 @@ namespace Valvorix.HIDProtocol.GykoPro
             }
 
             DataPacketBuilder.Reset();
-            DataPacketBuilder.AddInt32((int)(UInt32)flags);
+            DataPacketBuilder.AddInt32((int)flags);
             // Unset fields go out as zero. The flag word, not the value, tells the device to
             // ignore them.
             DataPacketBuilder.AddInt16((short)(ChargeCycles ?? 0));

@@ -96,23 +96,23 @@ namespace Valvorix.HIDProtocol.GykoPro
                 Flags = (SensorTestResultFlags)reader.ReadByte();
 
                 // Signed thousandths: a raw -250 gives -0.25.
-                AccelerationOffsetX = (Int16)(reader.ReadInt16()) / 1000.0;
-                AccelerationOffsetY = (Int16)(reader.ReadInt16()) / 1000.0;
-                AccelerationOffsetZ = (Int16)(reader.ReadInt16()) / 1000.0;
+                AccelerationOffsetX = reader.ReadInt16() / 1000.0;
+                AccelerationOffsetY = reader.ReadInt16() / 1000.0;
+                AccelerationOffsetZ = reader.ReadInt16() / 1000.0;
 
-                GyroOffsetX = (Int16)(reader.ReadInt16()) / 1000.0;
-                GyroOffsetY = (Int16)(reader.ReadInt16()) / 1000.0;
-                GyroOffsetZ = (Int16)(reader.ReadInt16()) / 1000.0;
+                GyroOffsetX = reader.ReadInt16() / 1000.0;
+                GyroOffsetY = reader.ReadInt16() / 1000.0;
+                GyroOffsetZ = reader.ReadInt16() / 1000.0;
 
                 // The RMS block follows both offset blocks. Reordering these reads would shift
                 // every value after it.
-                AccelerationRmsX = (Int16)(reader.ReadInt16()) / 1000.0;
-                AccelerationRmsY = (Int16)(reader.ReadInt16()) / 1000.0;
-                AccelerationRmsZ = (Int16)(reader.ReadInt16()) / 1000.0;
+                AccelerationRmsX = reader.ReadInt16() / 1000.0;
+                AccelerationRmsY = reader.ReadInt16() / 1000.0;
+                AccelerationRmsZ = reader.ReadInt16() / 1000.0;
 
-                GyroRmsX = (Int16)(reader.ReadInt16()) / 1000.0;
-                GyroRmsY = (Int16)(reader.ReadInt16()) / 1000.0;
-                GyroRmsZ = (Int16)(reader.ReadInt16()) / 1000.0;
+                GyroRmsX = reader.ReadInt16() / 1000.0;
+                GyroRmsY = reader.ReadInt16() / 1000.0;
+                GyroRmsZ = reader.ReadInt16() / 1000.0;
                 
             }
             catch

@@ -29,7 +29,7 @@ namespace Valvorix.HIDProtocol.GykoPro
                 // Read as unsigned so values past int.MaxValue stay positive. A raw 4294967295 is
                 // about 49.7 days.
                 UInt32 value = (UInt32)reader.ReadInt32();
-                LastTxTimestamp = TimeSpan.FromMilliseconds((Double)value);
+                LastTxTimestamp = TimeSpan.FromMilliseconds(value);
             }
             catch
             {

@@ -25,7 +25,7 @@ namespace Valvorix.HIDProtocol.HiLink
 				flags |= FlagsEnum.SET_BATT_CHARGE_CYCLE_COUNTER;
 				// Offset 4 holds the counter and offset 6 the discharge byte; the flags go at
 				// offset 0 when the request is built.
-				Utility.ConvertToBytes((UInt16)value, _data, 4);
+				Utility.ConvertToBytes(value, _data, 4);
 			}
 		}
 		public bool CompleteDischarge

@@ -71,7 +71,7 @@ namespace Valvorix.HIDProtocol.HiSens
 			if((Flags & FlagsEnum.BATT_CAPACITY_REMAIN) != 0)			CapacityRemaining		=	Utility.ConvertToInt16(dp.Payload, 10);
 			if((Flags & FlagsEnum.BATT_CAPACITY_REMAIN_PERC) != 0)		CapacityPerc			=	Utility.ConvertToInt16(dp.Payload, 12);
 			// Raw value is in tenths, e.g. 253 becomes 25.3.
-			if((Flags & FlagsEnum.BATT_TEMP) != 0)						Temperature				=	Utility.ConvertToInt16(dp.Payload, 14) / (double)10.0 ;
+			if((Flags & FlagsEnum.BATT_TEMP) != 0)						Temperature				=	Utility.ConvertToInt16(dp.Payload, 14) / 10.0 ;
 			// Reinterpreted as unsigned, so a raw -1 reads as 65535.
 			if((Flags & FlagsEnum.BATT_CHARGE_CYCLES) != 0)				ChargeCycles			=	(UInt16)Utility.ConvertToInt16(dp.Payload, 16);
 			if((Flags & FlagsEnum.PWRSUPPLY_VCC1V8) != 0)				PowerSupplyVCC1V8		=	Utility.ConvertToInt16(dp.Payload, 18);
