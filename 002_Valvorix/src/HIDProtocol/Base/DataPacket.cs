@@ -66,9 +66,9 @@ namespace Valvorix.HIDProtocol.Base
         /// <returns>DataPacket instance or null if buffer can't be parsed</returns>
         public static DataPacket Parse(byte[] rawPacket)
         {
-            var f = new DataPacket();
-            if (f.ParsePacket(rawPacket))
-                return f;
+            var packet = new DataPacket();
+            if (packet.ParsePacket(rawPacket))
+                return packet;
             return null;
         }
 
@@ -96,7 +96,7 @@ namespace Valvorix.HIDProtocol.Base
             if (data[1] != data.Length) return false;
 
             var cmd = (ushort)((data[3] << 8) | (data[2] & 0x00FF));
-            var payload = new byte[data[1] - 5];
+            var payload = new byte[data[1] - MIN_PACKET_SIZE];
             Array.Copy(data, 4, payload, 0, payload.Length);
 
             // The checksum is over all bytes except the last one. The fields are assigned only

@@ -37,10 +37,10 @@ namespace Valvorix.HIDProtocol.Base
 
         public byte[] ReadBytes(int count)
         {
-            byte[] ba = new byte[count];
+            byte[] bytes = new byte[count];
             for (int i = 0; i < count; i++)
-                ba[i] = ReadByte();
-            return ba;
+                bytes[i] = ReadByte();
+            return bytes;
         }
 
         public short ReadInt16()

@@ -36,9 +36,9 @@ namespace Valvorix.HIDProtocol.Base
         }
 
         /// <summary>
-        /// Constructor accepting a USBCommandEnum
+        /// Constructor accepting a CommandEnum
         /// </summary>
-        /// <param name="command">a value of the USBCommandEnum</param>
+        /// <param name="command">a value of the CommandEnum</param>
         public Request(CommandEnum command)
         {
             _command = (ushort) command;

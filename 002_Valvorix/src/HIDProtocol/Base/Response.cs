@@ -103,10 +103,10 @@ namespace Valvorix.HIDProtocol.Base
                 // The error payload is failed command (2 bytes, little-endian) followed by error
                 // code (1 byte).
                 packet.Reader.Reset();
-                var data = new ResponseError();
-                data.FailedCommand = (ushort)packet.Reader.ReadInt16();
-                data.ErrorCode = packet.Reader.ReadByte();
-                return data;
+                var error = new ResponseError();
+                error.FailedCommand = (ushort)packet.Reader.ReadInt16();
+                error.ErrorCode = packet.Reader.ReadByte();
+                return error;
             }
             catch
             {

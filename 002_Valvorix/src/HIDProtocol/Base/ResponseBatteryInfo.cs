@@ -60,35 +60,35 @@ namespace Valvorix.HIDProtocol.Base
 
                 //  Read values in the same order of the bits flags, not as they appear on the data
                 //  Obviously following the 16-bit flags
-                short tmp;
+                short rawValue;
                 //  1st bit (from right)
-                tmp = reader.ReadInt16();
+                rawValue = reader.ReadInt16();
                 if ((Flags & BatteryInfoFlags.BATT_VOLTAGE) == BatteryInfoFlags.BATT_VOLTAGE)
-                    Voltage = tmp;
+                    Voltage = rawValue;
                 //  2nd bit
-                tmp = reader.ReadInt16();
+                rawValue = reader.ReadInt16();
                 if ((Flags & BatteryInfoFlags.BATT_CURRENT) == BatteryInfoFlags.BATT_CURRENT)
-                    Current = tmp;
+                    Current = rawValue;
                 //  3rd bit
-                tmp = reader.ReadInt16();
+                rawValue = reader.ReadInt16();
                 if ((Flags & BatteryInfoFlags.BATT_CAPACITY_NOMINAL) == BatteryInfoFlags.BATT_CAPACITY_NOMINAL)
-                    CapacityNominal = tmp;
+                    CapacityNominal = rawValue;
                 //  4th bit
-                tmp = reader.ReadInt16();
+                rawValue = reader.ReadInt16();
                 if ((Flags & BatteryInfoFlags.BATT_CAPACITY_REMAIN) == BatteryInfoFlags.BATT_CAPACITY_REMAIN)
-                    CapacityRemaining = tmp;
+                    CapacityRemaining = rawValue;
                 //  5th bit
-                tmp = reader.ReadInt16();
+                rawValue = reader.ReadInt16();
                 if ((Flags & BatteryInfoFlags.BATT_CAPACITY_REMAIN_PERC) == BatteryInfoFlags.BATT_CAPACITY_REMAIN_PERC)
-                    CapacityPerc = tmp;
+                    CapacityPerc = rawValue;
                 //  6th and 7th bit
-                tmp = reader.ReadInt16();
+                rawValue = reader.ReadInt16();
                 if ((Flags & BatteryInfoFlags.BATT_TEMP) == BatteryInfoFlags.BATT_TEMP)
-                    Temperature = tmp / 10.0;   //  Value from returned packet is signed: example, 90 = 9.0°C
+                    Temperature = rawValue / 10.0;   //  Value from returned packet is signed: example, 90 = 9.0°C
 
-                tmp = reader.ReadInt16();
+                rawValue = reader.ReadInt16();
                 if ((Flags & BatteryInfoFlags.BATT_CHARGE_CYCLES) == BatteryInfoFlags.BATT_CHARGE_CYCLES)
-                    ChargeCycles = (ushort)tmp;
+                    ChargeCycles = (ushort)rawValue;
             }
             catch (IndexOutOfRangeException)
             {

@@ -105,14 +105,14 @@ namespace Valvorix.HIDProtocol.Base
                  // from the fourth byte.
                  Flags = (FlagsEnum)reader.ReadInt32();
 
-                Int16 tmp;
+                Int16 rawValue;
             
                 //  1st ushort
-                tmp = reader.ReadInt16();
-                if ((Flags& FlagsEnum.CIRCUIT_CODE) != 0)      CircuitCode = (ushort)tmp;
+                rawValue = reader.ReadInt16();
+                if ((Flags& FlagsEnum.CIRCUIT_CODE) != 0)      CircuitCode = (ushort)rawValue;
                 //  2nd ushort
-                tmp = reader.ReadInt16();
-                if ((Flags & FlagsEnum.SERIALNO) != 0)      SerialNo = (ushort)tmp;
+                rawValue = reader.ReadInt16();
+                if ((Flags & FlagsEnum.SERIALNO) != 0)      SerialNo = (ushort)rawValue;
                 //  Boot version
                 if ((Flags& FlagsEnum.VER_BOOT_MAJOR) != 0 && 
                     (Flags& FlagsEnum.VER_BOOT_MINOR) != 0 && 

@@ -34,8 +34,8 @@ namespace Valvorix.HIDProtocol.Base
             // Base validation runs first. A parse error from it does not stop the field reads
             // below.
             base.SetDataPacket(frame);
-            var pcket = frame as DataPacket;
-            var reader = pcket.Reader;
+            var packet = frame as DataPacket;
+            var reader = packet.Reader;
 
             // For an error response the payload holds error data and is not read here.
             if (IsErrorResponse) return;

@@ -66,44 +66,44 @@ namespace Valvorix.HIDProtocol.Base
                 // BATT_VOLTAGE.
                 Flags = (FlagsEnum)reader.ReadInt32();
 
-                short tmp;
+                short rawValue;
                 //  1st bit (from right)
-                tmp = reader.ReadInt16();
+                rawValue = reader.ReadInt16();
                 if ((Flags & FlagsEnum.BATT_VOLTAGE) != 0)
-                    Voltage = tmp;
+                    Voltage = rawValue;
                 //  2nd bit
-                tmp = reader.ReadInt16();
+                rawValue = reader.ReadInt16();
                 if ((Flags & FlagsEnum.BATT_CURRENT) != 0)
-                    Current = tmp;
+                    Current = rawValue;
                 //  3rd bit
-                tmp = reader.ReadInt16();
+                rawValue = reader.ReadInt16();
                 if ((Flags & FlagsEnum.BATT_CAPACITY_NOMINAL) != 0)
-                    CapacityNominal = tmp;
+                    CapacityNominal = rawValue;
                 //  4th bit
-                tmp = reader.ReadInt16();
+                rawValue = reader.ReadInt16();
                 if ((Flags & FlagsEnum.BATT_CAPACITY_REMAIN) != 0)
-                    CapacityRemaining = tmp;
+                    CapacityRemaining = rawValue;
                 //  5th bit
-                tmp = reader.ReadInt16();
+                rawValue = reader.ReadInt16();
                 if ((Flags & FlagsEnum.BATT_CAPACITY_REMAIN_PERC) != 0)
-                    CapacityPerc = tmp;
+                    CapacityPerc = rawValue;
                 //  6th and 7th bit
-                tmp = reader.ReadInt16();
+                rawValue = reader.ReadInt16();
                 if ((Flags & FlagsEnum.BATT_TEMP) != 0)
-                    Temperature = tmp / 10.0;   //  Value from returned packet is signed: example, 90 = 9.0°C
+                    Temperature = rawValue / 10.0;   //  Value from returned packet is signed: example, 90 = 9.0°C
 
-                tmp = reader.ReadInt16();
+                rawValue = reader.ReadInt16();
                 if ((Flags & FlagsEnum.BATT_CHARGE_CYCLES) != 0)
-                    ChargeCycles = (ushort)tmp;
+                    ChargeCycles = (ushort)rawValue;
 
-                tmp = reader.ReadInt16();
+                rawValue = reader.ReadInt16();
                 if ((Flags & FlagsEnum.PWRSUPPLY_VOLTAGE) != 0)
-                    PowerSupplyVoltage = tmp;
+                    PowerSupplyVoltage = rawValue;
 
                 // Any byte other than 1 is read as false.
-                var eom = reader.ReadByte();
+                var fullDischargeByte = reader.ReadByte();
                 if ((Flags & FlagsEnum.BATT_FULL_DISCHARGE) != 0)
-                    FullDischarge = eom == 1;
+                    FullDischarge = fullDischargeByte == 1;
             }
             catch (IndexOutOfRangeException)
             {

@@ -1,7 +1,7 @@
 namespace Valvorix.HIDProtocol.Core
 {
     /// <summary>
-    /// returnCode reports success; response may carry the parsed reply.
+    /// success tells whether a valid reply came; response may carry the parsed reply.
     /// </summary>
-    public delegate void AsyncResponseCallback(object sender, bool returnCode, IResponse response);
+    public delegate void AsyncResponseCallback(object sender, bool success, IResponse response);
 }

@@ -23,7 +23,7 @@ namespace Valvorix.HIDProtocol.Core
         /// Writes the encoded packet into buf and reports its size in outLen.
         /// </summary>
         Boolean Encode(IDataPacket dp, Byte[] buf, out UInt32 outLen);
-        Boolean Decode(IDataPacket dp, Byte[] d, UInt32 len);
+        Boolean Decode(IDataPacket dp, Byte[] data, UInt32 len);
     }
 
     /// <summary>

@@ -64,65 +64,65 @@ namespace Valvorix.HIDProtocol.GykoPro
             }
             else
             {
-                IDataPacketReader reader = (packet as DataPacket).Reader;
+                IDataPacketReader reader = p.Reader;
                 try
                 {
                     Flags = (FlagsEnum)reader.ReadInt32();
                     // Every field is read even when unflagged, so the reader stays aligned with
                     // the fixed layout.
-                    Int16 d = reader.ReadInt16();
+                    Int16 rawValue = reader.ReadInt16();
                     if ((Flags & FlagsEnum.BATT_VOLTAGE) != 0)
                     {
-                        Voltage = d;
+                        Voltage = rawValue;
                     }
 
-                    d = reader.ReadInt16();
+                    rawValue = reader.ReadInt16();
                     if ((Flags & FlagsEnum.BATT_CURRENT) != 0)
                     {
-                        Current = d;
+                        Current = rawValue;
                     }
 
-                    d = reader.ReadInt16();
+                    rawValue = reader.ReadInt16();
                     if ((Flags & FlagsEnum.BATT_CAPACITY_NOMINAL) != 0)
                     {
-                        CapacityNominal = d;
+                        CapacityNominal = rawValue;
                     }
 
-                    d = reader.ReadInt16();
+                    rawValue = reader.ReadInt16();
                     if ((Flags & FlagsEnum.BATT_CAPACITY_REMAIN) != 0)
                     {
-                        CapacityRemaining = d;
+                        CapacityRemaining = rawValue;
                     }
 
-                    d = reader.ReadInt16();
+                    rawValue = reader.ReadInt16();
                     if ((Flags & FlagsEnum.BATT_CAPACITY_REMAIN_PERC) != 0)
                     {
-                        CapacityPerc = d;
+                        CapacityPerc = rawValue;
                     }
 
-                    d = reader.ReadInt16();
+                    rawValue = reader.ReadInt16();
                     if ((Flags & FlagsEnum.BATT_TEMP) != 0)
                     {
                         // Tenths of a degree: a raw 253 gives 25.3.
-                        Temperature = d / 10.0;
+                        Temperature = rawValue / 10.0;
                     }
 
-                    d = reader.ReadInt16();
+                    rawValue = reader.ReadInt16();
                     if ((Flags & FlagsEnum.BATT_CHARGE_CYCLES) != 0)
                     {
                         // Reinterprets the bits, so a raw -1 becomes 65535.
-                        ChargeCycles = (ushort)d;
+                        ChargeCycles = (ushort)rawValue;
                     }
 
-                    d = reader.ReadInt16();
+                    rawValue = reader.ReadInt16();
                     if ((Flags & FlagsEnum.PWRSUPPLY_VCC3V1) != 0)
                     {
-                        PowerSupplyVCC3V1 = d;
+                        PowerSupplyVCC3V1 = rawValue;
                     }
-                    byte e = reader.ReadByte();
+                    byte fullDischargeByte = reader.ReadByte();
                     if ((Flags & FlagsEnum.BATT_FULL_DISCHARGE) != 0)
                     {
-                        FullDischarge = e == 1;
+                        FullDischarge = fullDischargeByte == 1;
                     }
                 }
                 catch 

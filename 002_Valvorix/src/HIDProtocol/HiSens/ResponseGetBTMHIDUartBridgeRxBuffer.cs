@@ -32,15 +32,15 @@ namespace Valvorix.HIDProtocol.HiSens
 			RxDataValid = dp.Payload[57] == 1;
 			if(RxDataValid)
 			{
-				int BufferLength = dp.Payload[0x00];
+				int bufferLength = dp.Payload[0x00];
 				// More than 56 would copy past the data area into the trailing bytes.
-				if(BufferLength > 56)
+				if(bufferLength > 56)
 				{
 					FlagInvalid("Invalid buffer length");
 					return;
 				}
-				RxData = new byte[BufferLength];
-				System.Array.Copy(dp.Payload, 0x01, RxData, 0, BufferLength);
+				RxData = new byte[bufferLength];
+				System.Array.Copy(dp.Payload, 0x01, RxData, 0, bufferLength);
 			}
 			else
 			{

@@ -65,7 +65,7 @@ namespace Valvorix.HIDProtocol.Transport
         /// <summary>
         /// Must run after _hidDevice is set, because it subscribes to that instance's events.
         /// </summary>
-        private void CtorInit() {
+        private void AttachDeviceHandlers() {
             this._hidDevice.OnDeviceRemoved += new EventHandler(this._hidDevice_OnDeviceRemoved);
             this._hidDevice.DataReceived += new DataReceivedEventHandler(this._hidDevice_DataReceived);
         }
@@ -86,13 +86,13 @@ namespace Valvorix.HIDProtocol.Transport
         public HIDTransport(Int16 vid, Int16 pid)
         {
             // Picks the first matching device that actually opens. Later matches are ignored.
-            foreach (HIDDeviceInfo lhid in HIDDevice.GetDevices())
+            foreach (HIDDeviceInfo deviceInfo in HIDDevice.GetDevices())
             {
-                if (lhid.VID == vid && lhid.PID == pid)
+                if (deviceInfo.VID == vid && deviceInfo.PID == pid)
                 {
-                    this._hidDevice = SpecifiedDevice.OpenSpecifiedDevice(lhid.DevicePath);
+                    this._hidDevice = SpecifiedDevice.OpenSpecifiedDevice(deviceInfo.DevicePath);
                     if (this._hidDevice != null) {
-                        this._devInfo = lhid;
+                        this._devInfo = deviceInfo;
                         break;
                     }
                 }
@@ -103,7 +103,7 @@ namespace Valvorix.HIDProtocol.Transport
                 throw new HIDProtocolException(String.Format("HID Device vid={0:X4}/pid={1:X4} not found", vid, pid) );
             }
 
-            CtorInit();
+            AttachDeviceHandlers();
         }
 
         /// <summary>
@@ -160,8 +160,8 @@ namespace Valvorix.HIDProtocol.Transport
             {
                 throw new HIDProtocolException("Device " + this._devInfo?.ToString() + " not found");
             }
-            // The newly opened instance needs the handlers of CtorInit too.
-            CtorInit();
+            // The newly opened instance needs the handlers of AttachDeviceHandlers too.
+            AttachDeviceHandlers();
 
         }
 
