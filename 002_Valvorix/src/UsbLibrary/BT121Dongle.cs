@@ -180,18 +180,18 @@ namespace Valvorix.UsbLibrary
                 return false;
             }
             // 8 data bits, 1 stop bit, no parity.
-            if (_ftdi.SetDataCharacteristics(8, 0, 0) != FTDI.FT_STATUS.FT_OK)
+            if (_ftdi.SetDataCharacteristics(FTDI.FT_DATA_BITS.FT_BITS_8, FTDI.FT_STOP_BITS.FT_STOP_BITS_1, FTDI.FT_PARITY.FT_PARITY_NONE) != FTDI.FT_STATUS.FT_OK)
             {
                 return false;
             }
-            // 256 is 0x0100, RTS/CTS hardware flow control.
-            if (_ftdi.SetFlowControl(256, 0, 0) != FTDI.FT_STATUS.FT_OK)
+            // RTS/CTS hardware flow control.
+            if (_ftdi.SetFlowControl(FTDI.FT_FLOW_CONTROL.FT_FLOW_RTS_CTS, 0, 0) != FTDI.FT_STATUS.FT_OK)
             {
                 return false;
             }
-            // 1 purges the receive buffer, dropping bytes from before configuration so the parser
+            // Purges the receive buffer, dropping bytes from before configuration so the parser
             // starts clean.
-            if (_ftdi.Purge(1u) != FTDI.FT_STATUS.FT_OK)
+            if (_ftdi.Purge(FTDI.FT_PURGE.FT_PURGE_RX) != FTDI.FT_STATUS.FT_OK)
             {
                 return false;
             }
@@ -241,7 +241,7 @@ namespace Valvorix.UsbLibrary
         {
             if (_ftdi != null)
             {
-                _ftdi.Purge(1u);
+                _ftdi.Purge(FTDI.FT_PURGE.FT_PURGE_RX);
             }
         }
 
@@ -418,7 +418,7 @@ namespace Valvorix.UsbLibrary
             payload[6] = 0;
             Array.Copy(new byte[3] { 2, 1, 17 }, 0, payload, 7, 3);
 
-            var bgCommand = new BGAPIFrame((byte)32, (byte)4, (byte)0, payload);
+            var bgCommand = new BGAPIFrame(32, 4, 0, payload);
 
             BGAPIFrame response = BGAPISendAndWait(bgCommand, 5000);
             if (response == null)
@@ -440,7 +440,7 @@ namespace Valvorix.UsbLibrary
             if (endpoint > -1)
             {
                 // endpoint is cleared even when no reply arrives within 2000 ms.
-                BGAPISendAndWait(new BGAPIFrame((byte)32, (byte)11, (byte)2, new byte[1] { (byte)endpoint }), 2000);
+                BGAPISendAndWait(new BGAPIFrame(32, 11, 2, new byte[1] { (byte)endpoint }), 2000);
                 endpoint = -1;
             }
         }

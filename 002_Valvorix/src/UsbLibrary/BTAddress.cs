@@ -90,14 +90,12 @@ namespace Valvorix.UsbLibrary
 
             // For prefixed types the first two characters are dropped. UNSPECIFIED keeps the whole
             // input, prefix included.
-            BTAddress btAddr = new BTAddress()
+            return new BTAddress()
             {
                 RawAddress = macAddr,
                 AddressType = addrType,
                 DeviceAddress = (addrType == BTAddressType.PUBLIC || addrType == BTAddressType.UNSPECIFIED) ? macAddr : macAddr.Substring(2)
             };
-
-            return btAddr;
         }
 
         public override string ToString()

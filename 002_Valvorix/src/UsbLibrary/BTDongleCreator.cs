@@ -51,11 +51,11 @@ namespace Valvorix.UsbLibrary
       }
 
       // A device matches only when vendor ID, product ID and prefix all agree.
-      if (vendorID == 0x0403 && productID == 0x6001 && prefix == "MG01") {
+      if (vendorID == LairdDongleTransport.USBVid && productID == LairdDongleTransport.USBPid && prefix == "MG01") {
         return new LairdDongle(new LairdDongleTransport(devInfo.SerialNumber), true, new ProductInfo(ValvorixProducts.LairdDongle, id));
       } else if (vendorID == 0x16D0 && productID == 0x8A6 && prefix == "MG00") {
         return new BlueradioDongle(new BlueradioDongleTransport(devInfo.SerialNumber), true, new ProductInfo(ValvorixProducts.BlueradioDongle, id));
-      } else if (vendorID == 0x0403 && productID == 0x6015 && prefix == "MGH7") {
+      } else if (vendorID == PolarH7DongleTransport.USBVid && productID == PolarH7DongleTransport.USBPid && prefix == "MGH7") {
         // Uses the Blueradio dongle class with a different transport.
         return new BlueradioDongle(new PolarH7DongleTransport(devInfo.SerialNumber), true, new ProductInfo(ValvorixProducts.PolarH7Dongle, id));
       }

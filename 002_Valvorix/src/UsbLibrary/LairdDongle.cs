@@ -39,7 +39,7 @@ namespace Valvorix.UsbLibrary
                 /// Same value as DFL_CONNECT_RETRIES. It counts retries after the first attempt, so
                 /// 3 means up to 4 ATDM commands.
                 /// </summary>
-                public int ConnectRetries { get; set; } = 3;
+                public int ConnectRetries { get; set; } = DFL_CONNECT_RETRIES;
                 public int ConnectTimeout { get; set; } = DFL_CONNECT_TIMEOUT_MS;
 
                 private string connectedToAddr = string.Empty;
@@ -349,18 +349,18 @@ namespace Valvorix.UsbLibrary
                         // The timeout is sent in steps of 1.28 s, truncated. For example, 10 s
                         // gives 7, and a result of 0 becomes 1. Anything above 48 is capped at 48,
                         // which is about 61 s.
-                        int timeout_deciseconds = (int)(timeout.TotalSeconds / 1.28);
-                        if (timeout_deciseconds == 0)
+                        int scans = (int)(timeout.TotalSeconds / 1.28);
+                        if (scans == 0)
                         {
-                                timeout_deciseconds = 1;
+                                scans = 1;
                         }
-                        else if (timeout_deciseconds > 48)
+                        else if (scans > 48)
                         {
-                                timeout_deciseconds = 48;
+                                scans = 48;
                         }
                         new ATCmdHandler(transp)
                                 .SetResponseHandler(ResponseIsOK, "\r\n")
-                                .ExecCmd("ATSDIT," + timeout_deciseconds.ToString())
+                                .ExecCmd("ATSDIT," + scans.ToString())
                                 .WaitFor(1000);
                         // With a maximum count of 1 the semaphore can be released only once. The
                         // completion callback releases it, and then Discovery returns.

@@ -87,7 +87,7 @@ namespace Valvorix.UsbLibrary
         /// that delivers the data.
         /// </summary>
         public static ATCmdHandler.ResponseLineReceived GetDiscoveryResponseHandler(IBTDiscoveryFilter filter,
-                EventHandler<BTDiscoveryEventArgs> DeviceDiscovered, EventHandler<EventArgs> DiscoveryFinished)
+                EventHandler<BTDiscoveryEventArgs> deviceDiscovered, EventHandler<EventArgs> discoveryFinished)
         {
             int recvState = 0;
 
@@ -124,18 +124,18 @@ namespace Valvorix.UsbLibrary
                                 }
                                 if (ok)
                                 {
-                                    if (DeviceDiscovered != null)
+                                    if (deviceDiscovered != null)
                                     {
-                                        DeviceDiscovered(null, new BTDiscoveryEventArgs() { DeviceInfo = info, Filter = filter });
+                                        deviceDiscovered(null, new BTDiscoveryEventArgs() { DeviceInfo = info, Filter = filter });
                                     }
                                 }
                             }
                         }
                         else if (line.StartsWith("DONE"))
                         {
-                            if (DiscoveryFinished != null)
+                            if (discoveryFinished != null)
                             {
-                                DiscoveryFinished(null, EventArgs.Empty);
+                                discoveryFinished(null, EventArgs.Empty);
                             }
                             return true;
                         }
@@ -162,19 +162,19 @@ namespace Valvorix.UsbLibrary
         /// </summary>
         public static bool CheckDisconnectString(ref int disconnectStrIdx, byte[] data)
         {
-            string DisconnectStr = "DISCONNECT";
+            string disconnectStr = "DISCONNECT";
 
-            if(disconnectStrIdx >= DisconnectStr.Length)
+            if(disconnectStrIdx >= disconnectStr.Length)
             {
                 disconnectStrIdx = 0;
             }
             foreach(byte ch in data)
             {
-                if (ch != DisconnectStr[disconnectStrIdx++])
+                if (ch != disconnectStr[disconnectStrIdx++])
                 {
-                    disconnectStrIdx = ch == DisconnectStr[0] ? 1 : 0;
+                    disconnectStrIdx = ch == disconnectStr[0] ? 1 : 0;
                 }
-                else if(disconnectStrIdx == DisconnectStr.Length)
+                else if(disconnectStrIdx == disconnectStr.Length)
                 {
                     disconnectStrIdx = 0;
                     return true;
