@@ -78,20 +78,20 @@ namespace Valvorix.GykoPro {
         }
 
         /// <summary>
-        /// Flags change before the base sees the reply: 0x3006 enters stream mode and clears the
-        /// sample flag, 0x3007 leaves it.
+        /// Flags change before the base sees the reply: START_SENSOR_OUTPUT enters stream mode and
+        /// clears the sample flag, STOP_SENSOR_OUTPUT leaves it.
         /// </summary>
         protected override void OnResponse(IResponse response) {
             if (response is Response resp && resp.IsValid) {
-                if (resp.Command == 0x3006) {
+                if (resp.Command == (ushort)HIDProtocol.GykoPro.CommandEnum.START_SENSOR_OUTPUT) {
                     sensorStarted = true;
                     sensorDataReceived = false;
                 }
-                else if (resp.Command == 0x3007) {
+                else if (resp.Command == (ushort)HIDProtocol.GykoPro.CommandEnum.STOP_SENSOR_OUTPUT) {
                     sensorStarted = false;
                 }
-                else if (resp is ResponseGetOutputMode resp2) {
-                    SetParserFormat(resp2.Mode);
+                else if (resp is ResponseGetOutputMode outputModeResponse) {
+                    SetParserFormat(outputModeResponse.Mode);
                 }
             }
 
@@ -107,8 +107,8 @@ namespace Valvorix.GykoPro {
         }
 
         private void SendIntercept(IRequest req) {
-            if (req is Request req2) {
-                req2.DataPacketBuilder = new HIDProtocol.Base.DataPacketBuilderHex();
+            if (req is Request request) {
+                request.DataPacketBuilder = new HIDProtocol.Base.DataPacketBuilderHex();
 
                 if (req is ReqSetOutputMode reqOut) {
                     // The parser follows the mode as soon as it is sent, before the device
@@ -135,10 +135,10 @@ namespace Valvorix.GykoPro {
 
         public bool CheckLowBattery() {
             // Send a get battery voltage info request
-            Request req = new Request(0x2006);
-            ResponseGetBattSupplyInfo ret = new ResponseGetBattSupplyInfo();
+            Request req = new Request((ushort)HIDProtocol.GykoPro.CommandEnum.GET_BATT_SUPPLY_INFO);
+            ResponseGetBattSupplyInfo battInfo = new ResponseGetBattSupplyInfo();
             // A timeout or invalid reply reads as not low.
-            return SendAndWait(req, ret) && ret.IsValid && ret.IsLowVoltage;
+            return SendAndWait(req, battInfo) && battInfo.IsValid && battInfo.IsLowVoltage;
         }
     }
 }

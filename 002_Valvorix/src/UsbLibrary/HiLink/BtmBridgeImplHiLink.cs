@@ -54,7 +54,7 @@ namespace Valvorix.UsbLibrary.HiLink
         /// </summary>
         public override byte[] GetRxData()
         {
-            Request req = new Request(0x7000);
+            Request req = new Request((ushort)HIDProtocol.HiLink.CommandEnum.GET_BTM_HID_UART_BRIDGE_RX);
             ResponseGetBTMHIDUartBridgeRxBuffer rsp = new ResponseGetBTMHIDUartBridgeRxBuffer();
             lock (handler)
             {
