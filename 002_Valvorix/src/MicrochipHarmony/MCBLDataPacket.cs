@@ -32,9 +32,10 @@ namespace Valvorix.MicrochipHarmony {
     public const int DLE = 0x10;
 
     /// <summary>
-    /// Also used as the 12-bit shift in the CRC routines, so changing it changes every checksum.
+    /// The 12-bit shift in the CRC routines that brings the CRC's top nibble down; changing it
+    /// changes every checksum.
     /// </summary>
-    public const int MAX_PACKET_SIZE = 12;
+    public const int CRC_TOP_NIBBLE_SHIFT = 12;
 
     #endregion
 
@@ -102,26 +103,26 @@ namespace Valvorix.MicrochipHarmony {
     /// </summary>
     protected virtual void CreateFrame() {
 
-      List<byte> tmpData = new List<byte>();
+      List<byte> unescapedData = new List<byte>();
 
       #region Adding command + payload
       // Command
-      tmpData.Add((byte)this.Command);
+      unescapedData.Add((byte)this.Command);
 
       // Payload
-      tmpData.AddRange(_payload);
+      unescapedData.AddRange(_payload);
       #endregion
 
 
       #region Calculating CRC16
       // CRC covers command and payload before escaping; SOH and EOT are never part of it.
-      ushort crc = CalcCRC16(tmpData.ToArray());
+      ushort crc = CalcCRC16(unescapedData.ToArray());
       #endregion
 
 
       #region Adding CRC16
-      tmpData.Add((byte)(crc & 0xff));
-      tmpData.Add((byte)(((crc >> 8) & 0xff)));
+      unescapedData.Add((byte)(crc & 0xff));
+      unescapedData.Add((byte)(((crc >> 8) & 0xff)));
       #endregion
 
 
@@ -135,15 +136,15 @@ namespace Valvorix.MicrochipHarmony {
       // We need to add SOH at the beginning and EOT at the end. Also, we need
       // to add DLE escape bytes in the data if needed.
 
-      // Creating the tmp list big enough to have as many items as needed
-      List<byte> frameData = new List<byte>(2 + tmpData.Count);
+      // Creating the frame list big enough to have as many items as needed
+      List<byte> frameData = new List<byte>(2 + unescapedData.Count);
 
 
       // Adding SOH
       frameData.Add(MCBLDataPacket.SOH);
 
       // Handling DLE escaping of data and adding each byte to the frame
-      foreach(byte b in tmpData) {
+      foreach(byte b in unescapedData) {
 
         // First adding again a DLE if the current byte needs to be escaped
         // That means that current byte is either SOH, EOT or DLE itself
@@ -216,7 +217,7 @@ namespace Valvorix.MicrochipHarmony {
       #region Fields filling
       // Any parsed frame is treated as a response.
       this._type = MCBLDataPacketType.RESPONSE;
-      this._command = (ushort)data[1];
+      this._command = data[1];
 
       // Payload is as long as the received data block less 5 bytes:
       // -1 SOH, -1 command, -2 CRC and -1 EOT
@@ -248,28 +249,28 @@ namespace Valvorix.MicrochipHarmony {
     /// array overload when started from 0.
     /// </summary>
     public static UInt16 CalcCRC16(UInt16 crc, byte b) {
-      UInt32 tmpIndex;
+      UInt32 tableIndex;
       // Top 4 bits of the CRC combined with the high nibble of the byte, then the low nibble
       // below.
-      tmpIndex = (UInt32)(crc >> MAX_PACKET_SIZE ^ b >> 4);
-      crc = (UInt16)(crc_table[tmpIndex & 0x0f] ^ crc << 4);
-      tmpIndex = (UInt32)(crc >> MAX_PACKET_SIZE ^ b);
-      crc = (UInt16)(crc_table[tmpIndex & 0x0f] ^ crc << 4);
+      tableIndex = (UInt32)(crc >> CRC_TOP_NIBBLE_SHIFT ^ b >> 4);
+      crc = (UInt16)(crc_table[tableIndex & 0x0f] ^ crc << 4);
+      tableIndex = (UInt32)(crc >> CRC_TOP_NIBBLE_SHIFT ^ b);
+      crc = (UInt16)(crc_table[tableIndex & 0x0f] ^ crc << 4);
       return crc;
     } // CalcCRC16 (1)
 
     public static UInt16 CalcCRC16(byte[] data) {
-      UInt32 tmpIndex;
+      UInt32 tableIndex;
       // Initial value 0; an empty array returns 0.
       UInt16 crc = 0;
       int offset = 0;
       int size = data.Length;
       while (offset < size) {
         byte b = data[offset++];
-        tmpIndex = (UInt32)(crc >> MAX_PACKET_SIZE ^ b >> 4);
-        crc = (UInt16)(crc_table[tmpIndex & 0x0f] ^ crc << 4);
-        tmpIndex = (UInt32)(crc >> MAX_PACKET_SIZE ^ b);
-        crc = (UInt16)(crc_table[tmpIndex & 0x0f] ^ crc << 4);
+        tableIndex = (UInt32)(crc >> CRC_TOP_NIBBLE_SHIFT ^ b >> 4);
+        crc = (UInt16)(crc_table[tableIndex & 0x0f] ^ crc << 4);
+        tableIndex = (UInt32)(crc >> CRC_TOP_NIBBLE_SHIFT ^ b);
+        crc = (UInt16)(crc_table[tableIndex & 0x0f] ^ crc << 4);
       }
       return (ushort)(crc & 0xffff);
     } // CalcCRC16 (2)

@@ -437,8 +437,7 @@ namespace Valvorix.UsbLibrary
             }
             // Drops the two-byte terminator. For example, "COM10" comes back as 12 bytes, and 10
             // of them are decoded.
-            string sPortName = System.Text.Encoding.Unicode.GetString(lpData, 0, (int)lpcbData - utf16terminatorSize_bytes);
-            return sPortName;
+            return System.Text.Encoding.Unicode.GetString(lpData, 0, (int)lpcbData - utf16terminatorSize_bytes);
         }
 
         /// <summary>
@@ -462,8 +461,7 @@ namespace Valvorix.UsbLibrary
 
             // lpRequiredSize counts the terminator, so 2 bytes are subtracted. A reported size
             // below 2 makes GetString throw.
-            string sPortName = System.Text.Encoding.Unicode.GetString(lpData, 0, (int)lpRequiredSize - utf16terminatorSize_bytes);
-            return sPortName;
+            return System.Text.Encoding.Unicode.GetString(lpData, 0, (int)lpRequiredSize - utf16terminatorSize_bytes);
         }
 
         /// <summary>
@@ -486,8 +484,7 @@ namespace Valvorix.UsbLibrary
                 throw new Exception(String.Format("Can not read Bus provided device description, device {0}, error {1}", deviceInfoData.ClassGuid, Marshal.GetLastWin32Error()));
             }
 
-            string sPortName = System.Text.Encoding.Unicode.GetString(lpData, 0, (int)lpRequiredSize - utf16terminatorSize_bytes);
-            return sPortName;
+            return System.Text.Encoding.Unicode.GetString(lpData, 0, (int)lpRequiredSize - utf16terminatorSize_bytes);
         }
 
         /// <summary>
@@ -510,8 +507,7 @@ namespace Valvorix.UsbLibrary
                 throw new Exception(String.Format("Can not read Parent device, device {0}, error {1}", deviceInfoData.ClassGuid, Marshal.GetLastWin32Error()));
             }
 
-            string sPortName = System.Text.Encoding.Unicode.GetString(lpData, 0, (int)lpRequiredSize - utf16terminatorSize_bytes);
-            return sPortName;
+            return System.Text.Encoding.Unicode.GetString(lpData, 0, (int)lpRequiredSize - utf16terminatorSize_bytes);
         }
 
         /// <summary>

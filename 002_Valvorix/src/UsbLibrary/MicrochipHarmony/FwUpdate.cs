@@ -56,7 +56,7 @@ namespace Valvorix.UsbLibrary.MicrochipHarmony
             {
                 // Each of the three steps takes 33 points, so step 1 at 50% reports 49; only a
                 // step above 3 reaches 100.
-                rawProgress = (int)((33.0 * (double)step) + ((progress / 100.0) * 33.0));
+                rawProgress = (int)((33.0 * step) + ((progress / 100.0) * 33.0));
             }
             if (rawProgress > 100) rawProgress = 100;
             ReportProgress?.Invoke(this, new ReportProgressEventArgs(rawProgress));
@@ -123,7 +123,7 @@ namespace Valvorix.UsbLibrary.MicrochipHarmony
                     RequestProgramFlash request = RequestProgramFlash.FromIntelHexFormat(line);
                     handler.Send(request);
                     txPackets++;
-                    SetProgress(1, ((double)stream.Position / (double)streamLength) * 100);
+                    SetProgress(1, ((double)stream.Position / streamLength) * 100);
                 }
             }, ctk);
 
